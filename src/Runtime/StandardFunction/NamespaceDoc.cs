@@ -1,0 +1,9 @@
+namespace VBARuntime.Runtime.StandardFunction
+{
+	/// <summary>
+	/// VBAのStandardFunction.
+	/// </summary>
+	class NamespaceDoc
+	{
+	}
+}
