@@ -85,6 +85,7 @@ public class J14UserFormTests
         public Variant Keep = Variant.CreateObject(null, VBAInteropUtil.RegistGUIDFunction("UserForm1")).ChangeByRefType();
 
         // Function ShowAndUnload() As String
+        //     Set Keep = UserForm1            ' Keep still holds the form when it is unloaded
         //     Load UserForm1
         //     UserForm1.Show
         //     Dim shown: shown = UserForms.Count & " " & UserForm1.Visible
@@ -98,6 +99,7 @@ public class J14UserFormTests
             return MacroHost.Body(me, () =>
             {
                 VBAObjectManager objMng = new VBAObjectManager();
+                me.Keep.SetValueWithRefCounter(Form(me, objMng));
                 Global.Load(Form(me, objMng).GetObject());
                 Call(Form(me, objMng), objMng, "Show");
                 Variant shown = Join(Count(me, objMng), Get(Form(me, objMng), objMng, "Visible"));
@@ -139,7 +141,7 @@ public class J14UserFormTests
         // Sub ShowTwo()
         //     Set Keep = New UserForm1
         //     Keep.Show
-        //     UserForm1.Show
+        //     UserForm1.Show vbModeless
         // End Sub
         public static void ShowTwo(Main me)
         {
@@ -149,9 +151,22 @@ public class J14UserFormTests
                 RuntimeModuleBase form = me.GetProject().CreateNewFormModule("UserForm1", me.GetProject().GetFormID("UserForm1"), objMng);
                 me.Keep.SetValueWithRefCounter(Variant.CreateObject(form.DispatchWrapper));
                 Call(me.Keep, objMng, "Show");
-                Call(Form(me, objMng), objMng, "Show");
+                Call(Form(me, objMng), objMng, "Show", Variant.CreateLong((int)FormShowConstants.vbModeless));
                 objMng.Clear();
                 return me.Keep;
+            });
+        }
+
+        // Function UnloadFirst() As Long: Unload UserForms(0): UnloadFirst = UserForms.Count: End Function
+        public static Variant UnloadFirst(Main me)
+        {
+            return MacroHost.Body(me, () =>
+            {
+                VBAObjectManager objMng = new VBAObjectManager();
+                Global.Unload(Item(me, objMng, 0).GetObject(), me);
+                Variant result = Count(me, objMng);
+                objMng.Clear();
+                return result;
             });
         }
 
@@ -239,8 +254,9 @@ public class J14UserFormTests
             Assert.Equal("2 True True", host.Run("Main", "Shown").ToString());
             host.Project.HideAllUserForm();
             Assert.Equal("2 False False", host.Run("Main", "Shown").ToString());
-            host.Run("Main", "CloseAll"); // Set Keep = Nothing and Set UserForm1 = Nothing unload both
-            Assert.Equal("Initialize Activate Initialize Activate QueryClose1 Terminate ", Log.ToString());
+            Assert.Equal("1", host.Run("Main", "UnloadFirst").ToString()); // the new instance, Keep, leaves UserForms
+            host.Run("Main", "CloseAll"); // Set Keep = Nothing and Set UserForm1 = Nothing
+            Assert.Equal("Initialize Activate Initialize Activate QueryClose1 Terminate QueryClose1 Terminate ", Log.ToString());
         }
     }
 

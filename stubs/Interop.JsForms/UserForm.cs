@@ -49,7 +49,8 @@ namespace Interop.JsForms
             Initialize?.Invoke();
         }
 
-        public void Show()
+        /// <summary>Loads and shows the form; Modal changes nothing, as no window is drawn.</summary>
+        public void Show(object Modal = null)
         {
             __Load();
             Visible = true;
@@ -70,9 +71,11 @@ namespace Interop.JsForms
             return cancel != 0;
         }
 
+        /// <summary>Raises Terminate and ends the form, which leaves UserForms.</summary>
         public void __Terminate()
         {
             Terminate?.Invoke();
+            __UnLoad(false);
         }
 
         public void __UnLoad(bool raiseEvents)
