@@ -193,6 +193,10 @@ namespace VBARuntime.Model
                     this.dispNameMap.Add(funcDesc.FuncId, funcDesc);
                     this.dispNameMap2.Add(memberLowerName, funcDesc);
                 }
+                else
+                {
+                    funcDesc = null;
+                }
             }
             else if (rmb.GetLateInvokeInfo(out funcDesc, VBAName))
             {
@@ -419,9 +423,9 @@ namespace VBARuntime.Model
             }
             this.resolveTypeInfo = false;
 
-            // createdDelegateList stays true after Dispose, so no new pointers are ever built and
-            // later calls return null.
-            this.createdDelegateList = true;
+            // createdDelegateList is reset after Dispose, so the pointers are built again on the
+            // next call.
+            this.createdDelegateList = false;
             this.delegateArray = null;
             this.delegatePointerArray = null;
         }
