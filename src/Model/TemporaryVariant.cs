@@ -101,10 +101,10 @@ namespace VBARuntime.Model {
 		/// TemporaryVariant破棄
 		/// </summary>
 		public void Dispose() {
-			// After Dispose, comObject still points at the released object, so a second Dispose
-			// would call Release again.
+			// After Dispose, comObject is cleared, so a second Dispose does not call Release again.
 			if (comObject != null) {
 				comObject.Release();
+				comObject = null;
 			}
 			// The value resets to an object Nothing rather than Empty.
 			var = Variant.CreateObject(null);
