@@ -130,6 +130,7 @@ public class J10ArrayTests
     {
         Variant a = NewArray(VariantTypeCode.Long);
         Variant.ReDim(a, new[] { 1, 1 }, new[] { 100, 50 }, (int)VariantTypeCode.Long);
+        Assert.Equal(-5001, Operators.NotArray(a).ToLong()); // Not a: -(element count + 1)
         Let(a, 7, 100, 50);
         Let(a, 8, 2, 40);
         Assert.Equal(100, a.GetArray().GetUpperBound(0));

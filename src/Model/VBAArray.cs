@@ -114,6 +114,11 @@ namespace VBARuntime.Model
                     return this.arrayOrg.Length;
                 }
 
+                if (this.rank2SizeData != null)
+                {
+                    return this.rank2SizeData.Lengths[0] * this.rank2SizeData.Lengths[1];
+                }
+
                 return this.array.Length;
             }
         }
@@ -366,7 +371,7 @@ namespace VBARuntime.Model
             }
 
             int[] checkIndices = new int[2] { oldUpperBounds0, oldUpperBounds1 };
-            Array newArray = EnsureRank2Array(oldArray, elementRuntimeType, this.rank2SizeData, checkIndices);
+            Array newArray = EnsureRank2Array(this.array, elementRuntimeType, this.rank2SizeData, checkIndices);
             this.array = newArray;
         }
 
