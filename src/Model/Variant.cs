@@ -1507,8 +1507,9 @@ namespace VBARuntime.Model
                 // references.
                 var refData = this.objValue as ByRefVariant;
                 var byRefVar = (refData).Value;
+                bool isSet = byRefVar.SetObjectTypeInner(objType);
                 refData.Value = byRefVar;
-                if (byRefVar.SetObjectTypeInner(objType))
+                if (isSet)
                 {
                     this.objectType = objType;
                     return true;
