@@ -239,12 +239,14 @@ public class J2ValuesAndOperatorsTests : IDisposable
     }
 
     [Fact]
-    public void ACurrencyOrDateBoundKeepsTheCounterInThatType()
+    public void ACurrencyDateOrDecimalBoundKeepsTheCounterInThatType()
     {
         int currency = ControlStatement.GetForVariantTypeCode(I(1), V.CreateCurrency(100000), I(1));
         Assert.Equal("Currency 3", Eval(() => ControlStatement.EnsureForVariantTypeCode(I(3), currency)));
         int date = ControlStatement.GetForVariantTypeCode(V.CreateDate(1), I(10), I(1));
         Assert.Equal("Date 1/2/1900", Eval(() => ControlStatement.EnsureForVariantTypeCode(I(3), date)));
+        int dec = ControlStatement.GetForVariantTypeCode(I(1), I(2), V.FromObject(0.5m));
+        Assert.Equal("Decimal 1.5", Eval(() => ControlStatement.EnsureForVariantTypeCode(V.FromObject(1.5m), dec)));
     }
 
     [Fact]

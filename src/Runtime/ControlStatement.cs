@@ -266,6 +266,18 @@ namespace VBARuntime.Runtime
                 return (int)VariantTypeCode.Single;
             }
 
+            //Variant for Decimal
+            if (VariantTypeCode.Decimal == init_tc || VariantTypeCode.Decimal == to_tc || VariantTypeCode.Decimal == step_tc)
+            {
+                return (int)VariantTypeCode.Decimal;
+            }
+
+            //Variant for LongLong
+            if (VariantTypeCode.LongLong == init_tc || VariantTypeCode.LongLong == to_tc || VariantTypeCode.LongLong == step_tc)
+            {
+                return (int)VariantTypeCode.LongLong;
+            }
+
             //Variant for Int
             if (VariantTypeCode.Integer == init_tc || VariantTypeCode.Integer == to_tc || VariantTypeCode.Integer == step_tc)
             {
@@ -284,8 +296,8 @@ namespace VBARuntime.Runtime
         /// <returns>変換した値</returns>
         public static Variant EnsureForVariantTypeCode(Variant forVariable, int typeCode)
         {
-            // String and Decimal from GetForVariantTypeCode fall through to default and return the
-            // counter unchanged.
+            // String, Decimal and LongLong from GetForVariantTypeCode fall through to default and
+            // return the counter unchanged.
             switch ((VariantTypeCode)typeCode)
             {
                 case VariantTypeCode.Byte:
