@@ -130,8 +130,8 @@ namespace VBARuntime.Runtime {
 									merged.memberTypes[memberIdx] = member.memberTypes[memberIdx];
 								}
 							} else {
-								if(IsCallBackUdt(value.GetType())){
-									if(!IsCallBackUdt(mergedValue.GetType())){
+								if(IsCallBackUdt(member.memberTypes[memberIdx])){
+									if(!IsCallBackUdt(merged.memberTypes[memberIdx])){
 										merged.memberValues[memberIdx] = member.memberValues[memberIdx];
 										merged.memberTypes[memberIdx] = member.memberTypes[memberIdx];
 									}
@@ -336,7 +336,7 @@ namespace VBARuntime.Runtime {
 			var type = memberType.IsArray ? memberType.GetElementType() : memberType;
 			var info = udtInfos.Peek();
 			if(DllWrapper.IsExternalType(type) && lastUdtInfo.hasProcedureAddress){
-				info.memberTypes.Add(lastUdtInfo.callbackUdtType);
+				info.memberTypes.Add(memberType.IsArray ? lastUdtInfo.callbackUdtType.MakeArrayType() : lastUdtInfo.callbackUdtType);
 				info.memberValues.Add(memberValue);
 			} else {
 				info.memberTypes.Add(memberType);
