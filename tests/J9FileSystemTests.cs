@@ -87,12 +87,13 @@ public class J9FileSystemTests : IDisposable
             });
         }
 
-        // Function Cd(F As String) As String: ChDir F: Cd = CurDir: End Function
+        // Function Cd(F As String) As String: ChDir F: MkDir "rel": Cd = CurDir: End Function
         public static Variant Cd(J9Module me, [Param(VariantTypeCode.String)] Variant F)
         {
             return MacroHost.Body(me, () =>
             {
                 FileFunctions.ChDir(F.ToString());
+                FileFunctions.MkDir("rel");
                 return FileFunctions.CurDir(Variant.CreateMissing());
             });
         }
@@ -223,13 +224,14 @@ public class J9FileSystemTests : IDisposable
     }
 
     [Fact]
-    public void ChDirChangesWhatCurDirReturns()
+    public void ChDirChangesCurDirAndWhereARelativeMkDirMakesItsFolder()
     {
         string before = Directory.GetCurrentDirectory();
         try
         {
             Assert.Equal(dir + "/sub", host.Run("J9Module", "Cd", dir + "/sub").ToString());
             Assert.Equal(dir + "/sub", Directory.GetCurrentDirectory());
+            Assert.True(Directory.Exists(dir + "/sub/rel"));
         }
         finally
         {

@@ -673,7 +673,9 @@ namespace VBARuntime.Runtime.StandardFunction
                 }
                 // A root such as "C:\" has no parent name, and Directory.Exists returns false for
                 // null, so a root raises 76.
-                if (System.IO.Directory.Exists(parentPath))
+                // A plain relative name has an empty parent name and is created under the current
+                // directory.
+                if (parentPath == "" || System.IO.Directory.Exists(parentPath))
                 {
                     Microsoft.VisualBasic.FileSystem.MkDir(path);
                 }
