@@ -72,6 +72,7 @@ public class J3StringFunctionsTests
                     case 9: return S(Strings.Replace(S("axbXc"), S("X"), S("-"), 1, -1, 1)); // Replace("axbXc", "X", "-", , , vbTextCompare)
                     case 10: return Strings.StrComp(S("a"), S("B"), 0); // StrComp("a", "B")
                     case 11: return Strings.StrComp(S("a"), S("B"), 1); // StrComp("a", "B", vbTextCompare)
+                    case 12: return Strings.InStrB(S("abcdef"), S("fx"), Missing(), 0); // InStrB("abcdef", "fx")
                     default: return Strings.StrComp(Strings.LeftB(S("ab"), 3), S("ab"), 0); // StrComp(LeftB("ab", 3), "ab")
                 }
             });
@@ -248,7 +249,7 @@ public class J3StringFunctionsTests
     [Fact]
     public void SearchReplaceAndCompareFollowStartCountAndCompareMode()
     {
-        Assert.Equal(new[] { "4", "0", "2", "6", "3", "3", "5", "b-c", "a-bXc", "a-b-c", "1", "-1", "-1" }, Results("Find", 13));
+        Assert.Equal(new[] { "4", "0", "2", "6", "3", "3", "5", "b-c", "a-bXc", "a-b-c", "1", "-1", "0", "-1" }, Results("Find", 14));
     }
 
     [Fact]

@@ -877,7 +877,7 @@ namespace VBARuntime.Runtime.StandardFunction
       {
         // 開始位置からのバイト配列の中に、検索対象となるバイト配列の先頭バイトがあるかどうかをチェック
         startIndex = System.Array.IndexOf(search, sought[0], startIndex);
-        if (-1 == startIndex)
+        if (-1 == startIndex || end < startIndex)
         {
           break;
         }
