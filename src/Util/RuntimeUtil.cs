@@ -227,13 +227,14 @@ namespace VBARuntime.Util {
                             // For a COM object, a failed indexed assignment that returns this
                             // HRESULT is retried only when the assigned value is itself a COM
                             // object. Any other failure with this HRESULT is rethrown. A
-                            // COMException with a different HRESULT is swallowed here, and then no
-                            // assignment takes place.
+                            // COMException with a different HRESULT is rethrown as well.
                             if (0x80020003 == (uint)comException.HResult) {
                                 useVBAComLetHack = arguments[argCount - 1].IsComObjectType();
                                 if (!useVBAComLetHack) {
                                     throw;
                                 }
+                            } else {
+                                throw;
                             }
                         }
                         if (!assignmentSucceeded && useVBAComLetHack) {
@@ -393,14 +394,14 @@ namespace VBARuntime.Util {
                         obj = objMng.AddOfObject(obj);
                     }
                     // A null result from the COM indexed get leads to a retry through the default
-                    // member. The retry result is returned only when it is Empty. In every other
+                    // member. The retry result is returned only when it is not Empty. In every other
                     // case, including when the retry throws, the null from the first call is
                     // returned.
                     if (obj == null) {
                         //  Getで失敗したら、LateGetをリトライ
                         try {
 							Variant retVal = VBAInteropUtil.LateGetFunction.Invoke(variant, objMng, DefaultMemberName, arguments, argumentNames, null);
-							if (retVal.IsEmptyType ()) {
+							if (!retVal.IsEmptyType ()) {
 								return retVal;
 							}
                         } catch {
