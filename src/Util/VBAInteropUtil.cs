@@ -431,7 +431,7 @@ namespace VBARuntime.Util
 
             // Anything that is not a runtime callable wrapper gets the name worked out so far:
             // "ErrObject", the module name, or the caller's default.
-            if (!Marshal.IsComObject(obj))
+            if (obj == null || !Marshal.IsComObject(obj))
             {
                 return defaultName;
             }
@@ -569,7 +569,7 @@ namespace VBARuntime.Util
             object newObj = obj;
             obj = GetComObject(obj);
 
-            if (!Marshal.IsComObject(obj))
+            if (obj == null || !Marshal.IsComObject(obj))
             {
                 return null;
             }
