@@ -99,7 +99,7 @@ namespace VBARuntime.Runtime
             }
             // The channel number is picked independently of the user number; FileNumberList ties
             // them together.
-            int num = MSVB.FileSystem.FreeFile();
+            int channel = MSVB.FileSystem.FreeFile();
             // When no access was requested, a read-only file is opened for reading instead of
             // failing. Output and Append cannot downgrade, so they raise 75 instead.
             if (access == MSVB.OpenAccess.Default && File.Exists(fileName))
@@ -119,16 +119,16 @@ namespace VBARuntime.Runtime
             }
             try
             {
-                MSVB.FileSystem.FileOpen(num, fileName, mode, access, share, recordLength);
+                MSVB.FileSystem.FileOpen(channel, fileName, mode, access, share, recordLength);
                 // A reused channel number may still carry stale state from an earlier file, so it
                 // is cleared before the mapping is recorded. The mappings are added only after the
                 // open succeeds, so a failed open leaves no entry.
-                ReturnCodeLF.Remove(num);
-                LineInputBuffer.Remove(num);
-                SeekPosition.Remove(num);
-                LOFPosition.Remove(num);
-                FileNumberList.Add(fileNumberUI, num);
-                RecordLengthList.Add(num, recordLength);
+                ReturnCodeLF.Remove(channel);
+                LineInputBuffer.Remove(channel);
+                SeekPosition.Remove(channel);
+                LOFPosition.Remove(channel);
+                FileNumberList.Add(fileNumberUI, channel);
+                RecordLengthList.Add(channel, recordLength);
             }
             catch (UnauthorizedAccessException)
             {
@@ -443,25 +443,25 @@ namespace VBARuntime.Runtime
                     // Byte offsets are counted with Encoding.Default, so they match positions only
                     // when the file uses the system ANSI code page.
                     Encoding defaultEncoding = Encoding.Default;
-                    long num;
+                    long lineStart;
                     // Starting position: a pending position from an earlier read-ahead wins over
                     // the stream's own position, which may already be past the buffered text.
                     if (SeekPosition.ContainsKey(fileNumber))
                     {
-                        num = SeekPosition[fileNumber];
+                        lineStart = SeekPosition[fileNumber];
                     }
                     else
                     {
-                        num = MSVB.FileSystem.Seek(fileNumber);
+                        lineStart = MSVB.FileSystem.Seek(fileNumber);
                     }
                     if (!LOFPosition.ContainsKey(fileNumber))
                     {
                         LOFPosition.Add(fileNumber, MSVB.FileSystem.LOF(fileNumber));
                     }
-                    // num2 is the cached length, num3 the byte position reached so far, and num
-                    // the start position that becomes the next line's start.
-                    long num2 = LOFPosition[fileNumber];
-                    long num3 = num;
+                    // fileLength is the cached length, readPosition the byte position reached so
+                    // far, and lineStart the start position that becomes the next line's start.
+                    long fileLength = LOFPosition[fileNumber];
+                    long readPosition = lineStart;
                     // Nothing is left after the last line: Line Input past the end is error 62.
                     if (MSVB.FileSystem.EOF(fileNumber) && (!LineInputBuffer.ContainsKey(fileNumber) || LineInputBuffer[fileNumber].Length == 0))
                     {
@@ -471,12 +471,12 @@ namespace VBARuntime.Runtime
                     {
                         try
                         {
-                            string text2;
-                            int num4;
+                            string chunk;
+                            int chunkLength;
                             if (LineInputBuffer.ContainsKey(fileNumber))
                             {
-                                text2 = LineInputBuffer[fileNumber];
-                                num4 = text2.Length;
+                                chunk = LineInputBuffer[fileNumber];
+                                chunkLength = chunk.Length;
                             }
                             else
                             {
@@ -484,20 +484,20 @@ namespace VBARuntime.Runtime
                                 // otherwise half of what remains, and at least 1. For example,
                                 // with 10 bytes left the chunk is 5, and with 1 byte left it is 0,
                                 // raised to 1.
-                                num4 = (int)(((num2 - num3 > 2048L) ? LineInputBufferingSize : ((num2 - num3) / 2L)));
-                                num4 = ((num4 == 0) ? 1 : num4);
-                                text2 = MSVB.FileSystem.InputString(fileNumber, num4);
+                                chunkLength = (int)(fileLength - readPosition > 2048L ? LineInputBufferingSize : (fileLength - readPosition) / 2L);
+                                chunkLength = ((chunkLength == 0) ? 1 : chunkLength);
+                                chunk = MSVB.FileSystem.InputString(fileNumber, chunkLength);
                             }
-                            int num5 = text2.IndexOf("\r");
+                            int crIndex = chunk.IndexOf("\r");
                             // No CR in this chunk: append it and keep reading. A consumed buffer
                             // is dropped, and its end becomes the pending position.
-                            if (num5 == -1)
+                            if (crIndex == -1)
                             {
-                                num3 += (long)defaultEncoding.GetByteCount(text2);
-                                stringBuilder.Append(text2);
+                                readPosition += (long)defaultEncoding.GetByteCount(chunk);
+                                stringBuilder.Append(chunk);
                                 if (LineInputBuffer.ContainsKey(fileNumber))
                                 {
-                                    SeekPosition[fileNumber] = num3;
+                                    SeekPosition[fileNumber] = readPosition;
                                     LineInputBuffer.Remove(fileNumber);
                                 }
                             }
@@ -512,7 +512,7 @@ namespace VBARuntime.Runtime
                                     {
                                         ReturnCodeLF[fileNumber] = true;
                                     }
-                                    else if (text2.Replace("\r\n", "").IndexOf('\n') != -1)
+                                    else if (chunk.Replace("\r\n", "").IndexOf('\n') != -1)
                                     {
                                         ReturnCodeLF[fileNumber] = true;
                                     }
@@ -524,31 +524,31 @@ namespace VBARuntime.Runtime
                                     // and the library LineInput takes over from then on.
                                     if (!ReturnCodeLF[fileNumber])
                                     {
-                                        MSVB.FileSystem.Seek(fileNumber, num);
-                                        string text3 = MSVB.FileSystem.LineInput(fileNumber);
-                                        if (text3.IndexOf('\0') != -1)
+                                        MSVB.FileSystem.Seek(fileNumber, lineStart);
+                                        string line = MSVB.FileSystem.LineInput(fileNumber);
+                                        if (line.IndexOf('\0') != -1)
                                         {
-                                            return text3.Replace("\0", "");
+                                            return line.Replace("\0", "");
                                         }
-                                        return text3;
+                                        return line;
                                     }
                                 }
-                                stringBuilder.Append(text2.Substring(0, num5));
+                                stringBuilder.Append(chunk.Substring(0, crIndex));
                                 // The CR is not the chunk's last character: the text after it,
                                 // minus a following LF, is kept for the next call. The next line's
                                 // start moves past the line bytes, the CR and, when present, the
                                 // LF.
-                                if (num5 + 1 < num4)
+                                if (crIndex + 1 < chunkLength)
                                 {
-                                    num += (long)defaultEncoding.GetByteCount(stringBuilder.ToString()) + 1L;
-                                    if (text2[num5 + 1] == '\n')
+                                    lineStart += (long)defaultEncoding.GetByteCount(stringBuilder.ToString()) + 1L;
+                                    if (chunk[crIndex + 1] == '\n')
                                     {
-                                        num += 1L;
-                                        LineInputBuffer[fileNumber] = text2.Substring(num5 + 2);
+                                        lineStart += 1L;
+                                        LineInputBuffer[fileNumber] = chunk.Substring(crIndex + 2);
                                     }
                                     else
                                     {
-                                        LineInputBuffer[fileNumber] = text2.Substring(num5 + 1);
+                                        LineInputBuffer[fileNumber] = chunk.Substring(crIndex + 1);
                                     }
                                 }
                                 else
@@ -556,21 +556,21 @@ namespace VBARuntime.Runtime
                                     // The CR ended the chunk, so one more character is read to see
                                     // whether it is the LF of a CRLF. If it is not, that character
                                     // starts the next line's buffer.
-                                    text2 = MSVB.FileSystem.InputString(fileNumber, 1);
-                                    num += (long)defaultEncoding.GetByteCount(stringBuilder.ToString()) + 1L;
-                                    if (text2 == "\n")
+                                    chunk = MSVB.FileSystem.InputString(fileNumber, 1);
+                                    lineStart += (long)defaultEncoding.GetByteCount(stringBuilder.ToString()) + 1L;
+                                    if (chunk == "\n")
                                     {
-                                        num += 1L;
+                                        lineStart += 1L;
                                         LineInputBuffer.Remove(fileNumber);
                                     }
                                     else
                                     {
-                                        LineInputBuffer[fileNumber] = text2;
+                                        LineInputBuffer[fileNumber] = chunk;
                                     }
                                 }
                                 // The pending position must be recorded because the stream itself
                                 // has read past the returned line.
-                                SeekPosition[fileNumber] = num;
+                                SeekPosition[fileNumber] = lineStart;
                                 return stringBuilder.ToString();
                             }
                         }
@@ -638,8 +638,7 @@ namespace VBARuntime.Runtime
                         arrayList.Add(stringBuilder.ToString());
                         stringBuilder.Remove(0, stringBuilder.Length);
                     }
-                    int num = outputType[i];
-                    switch (num)
+                    switch (outputType[i])
                     {
                         case 1:
                             arrayList.Add(MSVB.FileSystem.SPC(output[i].ToInteger()));
@@ -732,7 +731,7 @@ namespace VBARuntime.Runtime
             }
             int fileNumber = FileSystem.getFileNumber(fileNumberUI);
             ArrayList arrayList = new ArrayList();
-            bool flag = false;
+            bool writePreformatted = false;
             string text = "";
             if (SeekPosition.ContainsKey(fileNumber))
             {
@@ -743,8 +742,7 @@ namespace VBARuntime.Runtime
             {
                 if (outputType != null && outputType[i] != 0)
                 {
-                    int num = outputType[i];
-                    switch (num)
+                    switch (outputType[i])
                     {
                         case 1:
                             arrayList.Add(MSVB.FileSystem.SPC(output[i].ToInteger()));
@@ -770,18 +768,18 @@ namespace VBARuntime.Runtime
                         case VariantTypeCode.Double:
                         case VariantTypeCode.Object:
                         case VariantTypeCode.Error:
-                            flag = true;
+                            writePreformatted = true;
                             break;
                         case VariantTypeCode.String:
                             {
-                                object obj = FileSystem.getWriteString(output[i]);
-                                if (obj == null)
+                                object writeValue = FileSystem.getWriteString(output[i]);
+                                if (writeValue == null)
                                 {
-                                    flag = true;
+                                    writePreformatted = true;
                                 }
                                 else
                                 {
-                                    arrayList.Add(obj);
+                                    arrayList.Add(writeValue);
                                 }
                                 break;
                             }
@@ -789,7 +787,7 @@ namespace VBARuntime.Runtime
                             arrayList.Add(FileSystem.getWriteString(output[i]));
                             break;
                     }
-                    if (flag)
+                    if (writePreformatted)
                     {
                         if (arrayList.Count > 0)
                         {
@@ -798,7 +796,7 @@ namespace VBARuntime.Runtime
                         }
                         // A comma follows the preformatted text unless it is the last item with no
                         // trailing ';'. Only the last item without ';' ends the line.
-                        text = FileSystem.getWriteString2(output[i]) + ((i >= output.Length - 1 && !charPos[i]) ? "" : ",");
+                        text = FileSystem.getPreformattedWriteString(output[i]) + ((i >= output.Length - 1 && !charPos[i]) ? "" : ",");
                         arrayList.Add(text);
                         if (!charPos[charPos.Length - 1] && i >= output.Length - 1)
                         {
@@ -809,7 +807,7 @@ namespace VBARuntime.Runtime
                             MSVB.FileSystem.Print(fileNumber, arrayList.ToArray());
                         }
                         arrayList.Clear();
-                        flag = false;
+                        writePreformatted = false;
                     }
                 }
             }
@@ -908,10 +906,10 @@ namespace VBARuntime.Runtime
             // file again.
             if (mode == MSVB.OpenMode.Binary && MSVB.FileSystem.EOF(fileNumber))
             {
-                long num = MSVB.FileSystem.Seek(fileNumber);
-                if (num > 1L)
+                long position = MSVB.FileSystem.Seek(fileNumber);
+                if (position > 1L)
                 {
-                    MSVB.FileSystem.Seek(fileNumber, num - 2L);
+                    MSVB.FileSystem.Seek(fileNumber, position - 2L);
                     if (MSVB.FileSystem.InputString(fileNumber, 2) != "\r\n")
                     {
                         EOFInInputStatementBinaryMode.Add(fileNumber);
@@ -934,60 +932,60 @@ namespace VBARuntime.Runtime
                 {
                     case VariantTypeCode.Integer:
                         {
-                            int i = 0;
+                            int intValue = 0;
                             try
                             {
-                                MSVB.FileSystem.Input(fileNumber, ref i);
+                                MSVB.FileSystem.Input(fileNumber, ref intValue);
                             }
                             catch (InvalidCastException)
                             {
                                 // Integer targets are stored as Long variants, and Long targets as
                                 // LongLong variants.
-                                i = 0;
+                                intValue = 0;
                             }
-                            variable.SetValue(Variant.CreateLong(i));
+                            variable.SetValue(Variant.CreateLong(intValue));
                             break;
                         }
                     case VariantTypeCode.Long:
                         {
-                            long num = 0L;
+                            long longValue = 0L;
                             try
                             {
-                                MSVB.FileSystem.Input(fileNumber, ref num);
+                                MSVB.FileSystem.Input(fileNumber, ref longValue);
                             }
                             catch (InvalidCastException)
                             {
-                                num = 0L;
+                                longValue = 0L;
                             }
-                            variable.SetValue(Variant.CreateLongLong(num));
+                            variable.SetValue(Variant.CreateLongLong(longValue));
                             break;
                         }
                     case VariantTypeCode.Double:
                         {
-                            double num2 = 0.0;
+                            double doubleValue = 0.0;
                             try
                             {
-                                MSVB.FileSystem.Input(fileNumber, ref num2);
+                                MSVB.FileSystem.Input(fileNumber, ref doubleValue);
                             }
                             catch (InvalidCastException)
                             {
-                                num2 = 0.0;
+                                doubleValue = 0.0;
                             }
-                            variable.SetValue(Variant.CreateDouble(num2));
+                            variable.SetValue(Variant.CreateDouble(doubleValue));
                             break;
                         }
                     case VariantTypeCode.Single:
                         {
-                            float num3 = 0f;
+                            float singleValue = 0f;
                             try
                             {
-                                MSVB.FileSystem.Input(fileNumber, ref num3);
+                                MSVB.FileSystem.Input(fileNumber, ref singleValue);
                             }
                             catch (InvalidCastException)
                             {
-                                num3 = 0f;
+                                singleValue = 0f;
                             }
-                            variable.SetValue(Variant.CreateSingle(num3));
+                            variable.SetValue(Variant.CreateSingle(singleValue));
                             break;
                         }
                     case VariantTypeCode.Byte:
@@ -1034,9 +1032,9 @@ namespace VBARuntime.Runtime
                         }
                     default:
                         {
-                            string value2 = "";
-                            MSVB.FileSystem.Input(fileNumber, ref value2);
-                            variable.SetValue(Variant.CreateString(value2));
+                            string text = "";
+                            MSVB.FileSystem.Input(fileNumber, ref text);
+                            variable.SetValue(Variant.CreateString(text));
                             break;
                         }
                 }
@@ -1055,13 +1053,13 @@ namespace VBARuntime.Runtime
                         Assembly.GetCallingAssembly(),
                         fileNumber
                     };
-                    object obj = typeof(MSVB.FileSystem).InvokeMember("GetChannelObj", BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.InvokeMethod, null, null, args);
-                    if (obj != null)
+                    object channel = typeof(MSVB.FileSystem).InvokeMember("GetChannelObj", BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.InvokeMethod, null, null, args);
+                    if (channel != null)
                     {
-                        object obj2 = obj.GetType().InvokeMember("GetStreamReader", BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.InvokeMethod, null, obj, null);
-                        if (obj2 != null)
+                        object streamReader = channel.GetType().InvokeMember("GetStreamReader", BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.InvokeMethod, null, channel, null);
+                        if (streamReader != null)
                         {
-                            reader = (obj2 as StreamReader);
+                            reader = streamReader as StreamReader;
                         }
                     }
                 }
@@ -1073,14 +1071,14 @@ namespace VBARuntime.Runtime
                         StreamReaderError = true;
                     }
                 }
-                catch (Exception ex2)
+                catch (Exception ex)
                 {
-                    VBARuntime.Util.MacroErrInfoUtil.MacroExecuteErrLog(ex2, "Input Reflection Error");
+                    VBARuntime.Util.MacroErrInfoUtil.MacroExecuteErrLog(ex, "Input Reflection Error");
                     StreamReaderError = true;
                 }
             }
-            bool flag = true;
-            int num4 = -1;
+            bool readAsString = true;
+            int nextChar = -1;
             if (reader != null)
             {
                 while (true)
@@ -1088,30 +1086,30 @@ namespace VBARuntime.Runtime
                     // Character codes: 48..57 are digits. Tab, space and the full-width space
                     // (12288) are skipped by consuming one character each. LF, CR, '#', '+', ',',
                     // '-' and '.' also choose the typed read.
-                    num4 = reader.Peek();
-                    if (48 <= num4 && num4 < 58)
+                    nextChar = reader.Peek();
+                    if (48 <= nextChar && nextChar < 58)
                     {
-                        flag = false;
+                        readAsString = false;
                     }
-                    if (num4 == 9 || num4 == 32 || num4 == 12288)
+                    if (nextChar == 9 || nextChar == 32 || nextChar == 12288)
                     {
                         MSVB.FileSystem.InputString(fileNumber, 1);
                         continue;
                     }
-                    if (num4 == 10 || num4 == 13 || num4 == 35 || num4 == 43 || num4 == 44 || num4 == 45 || num4 == 46)
+                    if (nextChar == 10 || nextChar == 13 || nextChar == 35 || nextChar == 43 || nextChar == 44 || nextChar == 45 || nextChar == 46)
                     {
-                        flag = false;
+                        readAsString = false;
                     }
                     break;
                 }
             }
             // When no reader is available, or the next character is not numeric-like, the field is
             // read as plain text.
-            if (flag)
+            if (readAsString)
             {
-                string value3 = "";
-                MSVB.FileSystem.Input(fileNumber, ref value3);
-                variable.SetValue(Variant.CreateString(value3));
+                string text = "";
+                MSVB.FileSystem.Input(fileNumber, ref text);
+                variable.SetValue(Variant.CreateString(text));
                 return;
             }
             object obj3 = null;
@@ -1158,8 +1156,8 @@ namespace VBARuntime.Runtime
                 // Currency and 1.23456 becomes Decimal.
                 if (decimal.FromOACurrency(-9223372036854775808L) <= (decimal)obj3 && (decimal)obj3 <= decimal.FromOACurrency(9223372036854775807L))
                 {
-                    decimal num5 = (decimal)obj3 * 10000m;
-                    if (num5 == decimal.Floor(num5))
+                    decimal scaled = (decimal)obj3 * 10000m;
+                    if (scaled == decimal.Floor(scaled))
                     {
                         variable.SetValue(Variant.CreateCurrency(decimal.ToOACurrency((decimal)obj3)));
                         return;
@@ -1189,7 +1187,7 @@ namespace VBARuntime.Runtime
                 {
                     // An integer that came after '#' was an error literal, so it becomes an Error
                     // variant.
-                    if (num4 == 35)
+                    if (nextChar == 35)
                     {
                         variable.SetValue(Variant.CreateError((int)obj3));
                         return;
@@ -1226,20 +1224,20 @@ namespace VBARuntime.Runtime
                         int year = int.Parse(value.Substring(1, 4));
                         int month = int.Parse(value.Substring(6, 2));
                         int day = int.Parse(value.Substring(9, 2));
-                        DateTime value2 = new DateTime(year, month, day);
-                        variable.SetValue(Variant.CreateDate(value2));
+                        DateTime date = new DateTime(year, month, day);
+                        variable.SetValue(Variant.CreateDate(date));
                         return true;
                     }
                     else if (value.Length == 21)
                     {
-                        int year2 = int.Parse(value.Substring(1, 4));
-                        int month2 = int.Parse(value.Substring(6, 2));
-                        int day2 = int.Parse(value.Substring(9, 2));
+                        int year = int.Parse(value.Substring(1, 4));
+                        int month = int.Parse(value.Substring(6, 2));
+                        int day = int.Parse(value.Substring(9, 2));
                         int hour = int.Parse(value.Substring(12, 2));
                         int minute = int.Parse(value.Substring(15, 2));
                         int second = int.Parse(value.Substring(18, 2));
-                        DateTime value3 = new DateTime(year2, month2, day2, hour, minute, second);
-                        variable.SetValue(Variant.CreateDate(value3));
+                        DateTime date = new DateTime(year, month, day, hour, minute, second);
+                        variable.SetValue(Variant.CreateDate(date));
                         return true;
                     }
                 }
@@ -1264,7 +1262,7 @@ namespace VBARuntime.Runtime
         {
             FileSystem.fileNumberCheck(fileNumberUI);
             int fileNumber = FileSystem.getFileNumber(fileNumberUI);
-            int num = start;
+            int stringIndex = start;
             MSVB.OpenMode openMode = MSVB.FileSystem.FileAttr(fileNumber);
             switch (openMode)
             {
@@ -1294,16 +1292,16 @@ namespace VBARuntime.Runtime
                                     // nothing.
                                     if (openMode == MSVB.OpenMode.Binary)
                                     {
-                                        object uDT = value.GetUDT();
-                                        long num2 = recordNumber;
-                                        FieldInfo[] fields = uDT.GetType().GetFields();
+                                        object udt = value.GetUDT();
+                                        long fieldRecordNumber = recordNumber;
+                                        FieldInfo[] fields = udt.GetType().GetFields();
                                         for (int i = 0; i < fields.Length; i++)
                                         {
-                                            object value2 = fields[i].GetValue(uDT);
-                                            if (value2 != null)
+                                            object fieldValue = fields[i].GetValue(udt);
+                                            if (fieldValue != null)
                                             {
-                                                Variant variant = Variant.FromObject(value2);
-                                                int num3 = 0;
+                                                Variant variant = Variant.FromObject(fieldValue);
+                                                int fieldLength = 0;
                                                 typeCode = variant.GetTypeCode();
                                                 switch (typeCode)
                                                 {
@@ -1321,12 +1319,12 @@ namespace VBARuntime.Runtime
                                                     case VariantTypeCode.Date:
                                                     case VariantTypeCode.Object:
                                                     case VariantTypeCode.Array:
-                                                        FileSystem.filePut(fileNumber, openMode, value2, variant, module, num2, isVariant, StringIsFixedLength, ref num, ref num3);
+                                                        FileSystem.filePut(fileNumber, openMode, fieldValue, variant, module, fieldRecordNumber, isVariant, StringIsFixedLength, ref stringIndex, ref fieldLength);
                                                         break;
                                                 }
-                                                if (num2 != -1L)
+                                                if (fieldRecordNumber != -1L)
                                                 {
-                                                    num2 += (long)num3;
+                                                    fieldRecordNumber += (long)fieldLength;
                                                 }
                                             }
                                         }
@@ -1337,30 +1335,30 @@ namespace VBARuntime.Runtime
                                         // into one byte block. It is padded with zeros to the
                                         // record length when shorter, so every record occupies
                                         // exactly one slot.
-                                        byte[] array = new byte[0];
-                                        object uDT2 = value.GetUDT();
-                                        FieldInfo[] fields2 = uDT2.GetType().GetFields();
-                                        for (int j = 0; j < fields2.Length; j++)
+                                        byte[] recordBytes = new byte[0];
+                                        object udt = value.GetUDT();
+                                        FieldInfo[] fields = udt.GetType().GetFields();
+                                        for (int j = 0; j < fields.Length; j++)
                                         {
-                                            object value3 = fields2[j].GetValue(uDT2);
-                                            if (value3 != null)
+                                            object fieldValue = fields[j].GetValue(udt);
+                                            if (fieldValue != null)
                                             {
-                                                Variant v = Variant.FromObject(value3);
-                                                FileSystem.addByte(value3, v, ref array, StringIsFixedLength, ref start);
+                                                Variant v = Variant.FromObject(fieldValue);
+                                                FileSystem.addByte(fieldValue, v, ref recordBytes, StringIsFixedLength, ref start);
                                             }
                                         }
-                                        if (RecordLengthList.ContainsKey(fileNumber) && array.Length < RecordLengthList[fileNumber])
+                                        if (RecordLengthList.ContainsKey(fileNumber) && recordBytes.Length < RecordLengthList[fileNumber])
                                         {
-                                            byte[] second = new byte[RecordLengthList[fileNumber] - array.Length];
-                                            array = array.Concat(second).ToArray<byte>();
+                                            byte[] padding = new byte[RecordLengthList[fileNumber] - recordBytes.Length];
+                                            recordBytes = recordBytes.Concat(padding).ToArray<byte>();
                                         }
-                                        MSVB.FileSystem.FilePut(fileNumber, array, recordNumber, false, false);
+                                        MSVB.FileSystem.FilePut(fileNumber, recordBytes, recordNumber, false, false);
                                     }
                                     break;
                                 default:
                                     {
-                                        int num4 = 0;
-                                        FileSystem.filePut(fileNumber, openMode, null, value, module, recordNumber, isVariant, StringIsFixedLength, ref num, ref num4);
+                                        int length = 0;
+                                        FileSystem.filePut(fileNumber, openMode, null, value, module, recordNumber, isVariant, StringIsFixedLength, ref stringIndex, ref length);
                                         break;
                                     }
                             }
@@ -1409,20 +1407,19 @@ namespace VBARuntime.Runtime
                 return;
             }
             VariantTypeCode typeCode = variable.GetTypeCode();
-            VariantTypeCode variantTypeCode = typeCode;
-            switch (variantTypeCode)
+            switch (typeCode)
             {
                 case VariantTypeCode.Object:
                     {
-                        DllWrapper.UDTArrayHelper uDTArrayHelper = null;
+                        DllWrapper.UDTArrayHelper udtArrayHelper = null;
                         if (obj is VBARuntime.Model.UDTArray)
                         {
-                            VBARuntime.Model.UDTArray uDTArray = (VBARuntime.Model.UDTArray)obj;
-                            uDTArrayHelper = new DllWrapper.UDTArrayHelper(uDTArray);
-                            for (int num = 0; num < uDTArrayHelper.Count; num++)
+                            VBARuntime.Model.UDTArray udtArray = (VBARuntime.Model.UDTArray)obj;
+                            udtArrayHelper = new DllWrapper.UDTArrayHelper(udtArray);
+                            for (int i = 0; i < udtArrayHelper.Count; i++)
                             {
-                                int[] indices = uDTArrayHelper.GetIndices(num);
-                                object element = uDTArray.GetElement(indices);
+                                int[] indices = udtArrayHelper.GetIndices(i);
+                                object element = udtArray.GetElement(indices);
                                 Variant variant = Variant.FromObject(element);
                                 FileSystem.filePut(fileNumber, mode, element, variant, module, recordNumber, false, StringIsFixedLength, ref start, ref length);
                                 if (mode == MSVB.OpenMode.Binary)
@@ -1434,17 +1431,17 @@ namespace VBARuntime.Runtime
                         }
                         if (!(obj is Array))
                         {
-                            long num2 = recordNumber;
+                            long fieldRecordNumber = recordNumber;
                             FieldInfo[] fields = obj.GetType().GetFields();
                             for (int i = 0; i < fields.Length; i++)
                             {
                                 object value = fields[i].GetValue(obj);
                                 if (value != null)
                                 {
-                                    Variant variant2 = Variant.FromObject(value);
-                                    variant2.ChangeValue();
-                                    int num3 = 0;
-                                    typeCode = variant2.GetTypeCode();
+                                    Variant fieldVariant = Variant.FromObject(value);
+                                    fieldVariant.ChangeValue();
+                                    int fieldLength = 0;
+                                    typeCode = fieldVariant.GetTypeCode();
                                     switch (typeCode)
                                     {
                                         case VariantTypeCode.Boolean:
@@ -1461,12 +1458,12 @@ namespace VBARuntime.Runtime
                                         case VariantTypeCode.Object:
                                         case VariantTypeCode.Array:
                                         case VariantTypeCode.UDT:
-                                            FileSystem.filePut(fileNumber, mode, value, variant2, module, recordNumber, isVariant, StringIsFixedLength, ref start, ref num3);
+                                            FileSystem.filePut(fileNumber, mode, value, fieldVariant, module, recordNumber, isVariant, StringIsFixedLength, ref start, ref fieldLength);
                                             break;
                                     }
-                                    if (num2 != -1L)
+                                    if (fieldRecordNumber != -1L)
                                     {
-                                        num2 += (long)num3;
+                                        fieldRecordNumber += (long)fieldLength;
                                     }
                                 }
                                 if (mode == MSVB.OpenMode.Binary)
@@ -1573,13 +1570,13 @@ namespace VBARuntime.Runtime
                         {
                             '0'
                         });
-                        int num4 = text.IndexOf('.');
-                        short num5 = 0;
-                        if (num4 != -1)
+                        int pointIndex = text.IndexOf('.');
+                        short decimalPlaces = 0;
+                        if (pointIndex != -1)
                         {
-                            num5 = (short)text.Substring(num4 + 1).Length;
+                            decimalPlaces = (short)text.Substring(pointIndex + 1).Length;
                         }
-                        MSVB.FileSystem.FilePut(fileNumber, num5, recordNumber);
+                        MSVB.FileSystem.FilePut(fileNumber, decimalPlaces, recordNumber);
                         MSVB.FileSystem.FilePut(fileNumber, 0, recordNumber);
                         MSVB.FileSystem.FilePut(fileNumber, variable.ToDecimal(), recordNumber);
                         length = 26;
@@ -1588,17 +1585,17 @@ namespace VBARuntime.Runtime
                     break;
                 case VariantTypeCode.String:
                     {
-                        byte[] array;
-                        byte[] array2;
+                        byte[] bytes;
+                        byte[] fixedBytes;
                         if (mode == MSVB.OpenMode.Binary)
                         {
                             // Binary strings are measured in system-code-page bytes. A Variant
                             // string is preceded by a short of 8. A variable-length string gets a
                             // 2-byte length prefix; a fixed-length string is cut or padded to its
                             // size.
-                            array = Encoding.Default.GetBytes(variable.ToString());
-                            array2 = null;
-                            length = array.Length;
+                            bytes = Encoding.Default.GetBytes(variable.ToString());
+                            fixedBytes = null;
+                            length = bytes.Length;
                             // What follows a descriptor is written right after it, not again at
                             // recordNumber.
                             if (variable.IsVariantType())
@@ -1613,19 +1610,19 @@ namespace VBARuntime.Runtime
                             {
                                 if (StringIsFixedLength[start] == 0)
                                 {
-                                    MSVB.FileSystem.FilePut(fileNumber, (short)array.Length, recordNumber);
+                                    MSVB.FileSystem.FilePut(fileNumber, (short)bytes.Length, recordNumber);
                                     recordNumber = -1L;
                                     length += 2;
                                 }
                                 else if (length != StringIsFixedLength[start])
                                 {
-                                    array2 = new byte[StringIsFixedLength[start]];
-                                    Array.Copy(array, array2, StringIsFixedLength[start]);
-                                    length += StringIsFixedLength[start] - array.Length;
-                                    array = array2;
+                                    fixedBytes = new byte[StringIsFixedLength[start]];
+                                    Array.Copy(bytes, fixedBytes, StringIsFixedLength[start]);
+                                    length += StringIsFixedLength[start] - bytes.Length;
+                                    bytes = fixedBytes;
                                 }
                                 start++;
-                                MSVB.FileSystem.FilePut(fileNumber, array, recordNumber, false, false);
+                                MSVB.FileSystem.FilePut(fileNumber, bytes, recordNumber, false, false);
                                 return;
                             }
                             MSVB.FileSystem.FilePut(fileNumber, variable.ToString(), recordNumber, true);
@@ -1658,18 +1655,18 @@ namespace VBARuntime.Runtime
         {
             FileSystem.fileNumberCheck(fileNumberUI);
             int fileNumber = FileSystem.getFileNumber(fileNumberUI);
-            int num = 128;
+            int recordLength = 128;
             if (RecordLengthList.ContainsKey(fileNumber) && RecordLengthList[fileNumber] != -1)
             {
-                num = RecordLengthList[fileNumber];
+                recordLength = RecordLengthList[fileNumber];
             }
             // The file length is cached for the channel until the next write removes it.
             if (!LOFPosition.ContainsKey(fileNumber))
             {
                 LOFPosition.Add(fileNumber, MSVB.FileSystem.LOF(fileNumber));
             }
-            long num2 = LOFPosition[fileNumber];
-            int num3 = start;
+            long fileLength = LOFPosition[fileNumber];
+            int stringIndex = start;
             MSVB.OpenMode openMode = MSVB.FileSystem.FileAttr(fileNumber);
             switch (openMode)
             {
@@ -1685,28 +1682,27 @@ namespace VBARuntime.Runtime
                         // The position before the Get tells whether it could read a whole value.
                         long position = MSVB.FileSystem.Seek(fileNumber);
                         VariantTypeCode typeCode = variable.GetTypeCode();
-                        VariantTypeCode variantTypeCode = typeCode;
-                        switch (variantTypeCode)
+                        switch (typeCode)
                         {
                             case VariantTypeCode.UDT:
                                 if (openMode == MSVB.OpenMode.Binary)
                                 {
-                                    object uDT = variable.GetUDT();
-                                    long num4 = recordNumber;
-                                    FieldInfo[] fields = uDT.GetType().GetFields();
-                                    if (uDT is VBARuntime.Model.UDTArray)
+                                    object udt = variable.GetUDT();
+                                    long fieldRecordNumber = recordNumber;
+                                    FieldInfo[] fields = udt.GetType().GetFields();
+                                    if (udt is VBARuntime.Model.UDTArray)
                                     {
-                                        VBARuntime.Model.UDTArray uDTArray = (VBARuntime.Model.UDTArray)uDT;
-                                        DllWrapper.UDTArrayHelper uDTArrayHelper = new DllWrapper.UDTArrayHelper(uDTArray);
-                                        for (int i = 0; i < uDTArrayHelper.Count; i++)
+                                        VBARuntime.Model.UDTArray udtArray = (VBARuntime.Model.UDTArray)udt;
+                                        DllWrapper.UDTArrayHelper udtArrayHelper = new DllWrapper.UDTArrayHelper(udtArray);
+                                        for (int i = 0; i < udtArrayHelper.Count; i++)
                                         {
-                                            int[] indices = uDTArrayHelper.GetIndices(i);
-                                            object element = uDTArray.GetElement(indices);
+                                            int[] indices = udtArrayHelper.GetIndices(i);
+                                            object element = udtArray.GetElement(indices);
                                             Variant variant = Variant.FromObject(element);
-                                            int num5 = 0;
-                                            FileSystem.fileGet(fileNumber, element, variant, module, recordNumber, false, StringIsFixedLength, ref num3, ref num5);
+                                            int elementLength = 0;
+                                            FileSystem.fileGet(fileNumber, element, variant, module, recordNumber, false, StringIsFixedLength, ref stringIndex, ref elementLength);
                                         }
-                                        DllWrapper.ToVariant(module, uDT, ref variable);
+                                        DllWrapper.ToVariant(module, udt, ref variable);
                                     }
                                     else
                                     {
@@ -1714,18 +1710,18 @@ namespace VBARuntime.Runtime
                                         // of file stops the loop, leaving the remaining fields
                                         // unchanged. A null field is read as a library object and
                                         // wrapped.
-                                        int num6 = 0;
-                                        while (num6 < fields.Length)
+                                        int fieldIndex = 0;
+                                        while (fieldIndex < fields.Length)
                                         {
                                             try
                                             {
-                                                object value = fields[num6].GetValue(uDT);
-                                                int num7 = 0;
+                                                object value = fields[fieldIndex].GetValue(udt);
+                                                int fieldLength = 0;
                                                 if (value == null)
                                                 {
                                                     object obj = value;
-                                                    MSVB.FileSystem.FileGetObject(fileNumber, ref obj, num4);
-                                                    fields[num6].SetValue(uDT, Variant.CreateObject(obj));
+                                                    MSVB.FileSystem.FileGetObject(fileNumber, ref obj, fieldRecordNumber);
+                                                    fields[fieldIndex].SetValue(udt, Variant.CreateObject(obj));
                                                 }
                                                 else
                                                 {
@@ -1749,58 +1745,58 @@ namespace VBARuntime.Runtime
                                                         case VariantTypeCode.FixedLengthString:
                                                         case VariantTypeCode.UDT:
                                                             {
-                                                                Variant value2 = FileSystem.fileGet(fileNumber, value, variant2, module, num4, isVariant, StringIsFixedLength, ref num3, ref num7);
-                                                                fields[num6].SetValue(uDT, value2);
+                                                                Variant value2 = FileSystem.fileGet(fileNumber, value, variant2, module, fieldRecordNumber, isVariant, StringIsFixedLength, ref stringIndex, ref fieldLength);
+                                                                fields[fieldIndex].SetValue(udt, value2);
                                                                 break;
                                                             }
                                                     }
                                                 }
-                                                if (num4 != -1L)
+                                                if (fieldRecordNumber != -1L)
                                                 {
-                                                    num4 += (long)num7;
+                                                    fieldRecordNumber += (long)fieldLength;
                                                 }
                                             }
                                             catch (EndOfStreamException)
                                             {
                                                 break;
                                             }
-                                            num6++;
+                                            fieldIndex++;
                                         }
-                                        DllWrapper.ToVariant(module, uDT, ref variable);
+                                        DllWrapper.ToVariant(module, udt, ref variable);
                                     }
                                 }
                                 else
                                 {
-                                    object uDT2 = variable.GetUDT();
-                                    FieldInfo[] fields2 = uDT2.GetType().GetFields();
+                                    object udt = variable.GetUDT();
+                                    FieldInfo[] fields = udt.GetType().GetFields();
                                     // Byte offset of the record to read (Seek gives record numbers
                                     // in Random mode).
-                                    long num8 = (((recordNumber == -1L) ? MSVB.FileSystem.Seek(fileNumber) : recordNumber) - 1L) * (long)num;
+                                    long recordOffset = (((recordNumber == -1L) ? MSVB.FileSystem.Seek(fileNumber) : recordNumber) - 1L) * (long)recordLength;
                                     // The Random-mode read is shortened to what is left of the
                                     // file, so a final short record can still be read. Values are
                                     // then decoded from the buffer in field order.
-                                    if (0L < num2 - num8 && num2 - num8 < (long)num)
+                                    if (0L < fileLength - recordOffset && fileLength - recordOffset < (long)recordLength)
                                     {
-                                        num = (int)(num2 - num8);
+                                        recordLength = (int)(fileLength - recordOffset);
                                     }
-                                    Array array = new byte[num];
-                                    MSVB.FileSystem.FileGet(fileNumber, ref array, recordNumber, false, false);
-                                    byte[] ar = (byte[])array;
-                                    int num9 = 0;
-                                    for (int j = 0; j < fields2.Length; j++)
+                                    Array buffer = new byte[recordLength];
+                                    MSVB.FileSystem.FileGet(fileNumber, ref buffer, recordNumber, false, false);
+                                    byte[] bytes = (byte[])buffer;
+                                    int bufferIndex = 0;
+                                    for (int j = 0; j < fields.Length; j++)
                                     {
-                                        object value3 = fields2[j].GetValue(uDT2);
-                                        if (value3 != null)
+                                        object value = fields[j].GetValue(udt);
+                                        if (value != null)
                                         {
-                                            Variant variant3 = Variant.FromObject(value3);
-                                            Variant variant4 = FileSystem.getVariant(module, value3, variant3, ar, ref num9, StringIsFixedLength, ref num3);
-                                            if (!(value3 is VBARuntime.Model.UDTArray))
+                                            Variant variant = Variant.FromObject(value);
+                                            Variant decoded = FileSystem.getVariant(module, value, variant, bytes, ref bufferIndex, StringIsFixedLength, ref stringIndex);
+                                            if (!(value is VBARuntime.Model.UDTArray))
                                             {
-                                                fields2[j].SetValue(uDT2, variant4);
+                                                fields[j].SetValue(udt, decoded);
                                             }
                                         }
                                     }
-                                    DllWrapper.ToVariant(module, uDT2, ref variable);
+                                    DllWrapper.ToVariant(module, udt, ref variable);
                                 }
                                 break;
                             case VariantTypeCode.Boolean:
@@ -1816,47 +1812,47 @@ namespace VBARuntime.Runtime
                             case VariantTypeCode.Date:
                             case VariantTypeCode.FixedLengthString:
                                 {
-                                    int num10 = 0;
-                                    variable.SetValue(FileSystem.fileGet(fileNumber, null, variable, module, recordNumber, isVariant, StringIsFixedLength, ref num3, ref num10));
+                                    int length = 0;
+                                    variable.SetValue(FileSystem.fileGet(fileNumber, null, variable, module, recordNumber, isVariant, StringIsFixedLength, ref stringIndex, ref length));
                                     break;
                                 }
                             case VariantTypeCode.Array:
                                 if (openMode == MSVB.OpenMode.Binary)
                                 {
-                                    VBARuntime.Model.VariantArray array2 = variable.GetArray();
-                                    for (int k = array2.GetLowerBound(); k <= array2.GetUpperBound(); k++)
+                                    VBARuntime.Model.VariantArray array = variable.GetArray();
+                                    for (int k = array.GetLowerBound(); k <= array.GetUpperBound(); k++)
                                     {
                                         try
                                         {
-                                            int num11 = 0;
-                                            Variant element2 = array2.GetElement(k);
+                                            int elementLength = 0;
+                                            Variant element = array.GetElement(k);
                                             // Binary array elements are read at recordNumber+k
                                             // unless the position is -1. End of file stops the
                                             // loop and keeps the elements read so far.
-                                            Variant variant5 = FileSystem.fileGet(fileNumber, null, element2, module, (recordNumber == -1L) ? recordNumber : (recordNumber + (long)k), false, StringIsFixedLength, ref num3, ref num11);
-                                            array2.SetElement(k, variant5);
+                                            Variant read = FileSystem.fileGet(fileNumber, null, element, module, (recordNumber == -1L) ? recordNumber : (recordNumber + (long)k), false, StringIsFixedLength, ref stringIndex, ref elementLength);
+                                            array.SetElement(k, read);
                                         }
                                         catch (EndOfStreamException)
                                         {
                                             break;
                                         }
                                     }
-                                    variable.SetValue(Variant.CreateArray(array2));
+                                    variable.SetValue(Variant.CreateArray(array));
                                 }
                                 else
                                 {
-                                    VBARuntime.Model.VariantArray array3 = variable.GetArray();
-                                    Array array4 = new byte[num];
-                                    MSVB.FileSystem.FileGet(fileNumber, ref array4, recordNumber, false, false);
-                                    byte[] ar2 = (byte[])array4;
-                                    int num12 = 0;
-                                    for (int l = array3.GetLowerBound(); l <= array3.GetUpperBound(); l++)
+                                    VBARuntime.Model.VariantArray array = variable.GetArray();
+                                    Array buffer = new byte[recordLength];
+                                    MSVB.FileSystem.FileGet(fileNumber, ref buffer, recordNumber, false, false);
+                                    byte[] bytes = (byte[])buffer;
+                                    int bufferIndex = 0;
+                                    for (int l = array.GetLowerBound(); l <= array.GetUpperBound(); l++)
                                     {
-                                        Variant element3 = array3.GetElement(l);
-                                        Variant element4 = FileSystem.getVariant(module, null, element3, ar2, ref num12, StringIsFixedLength, ref num3);
-                                        array3.SetElement(l, element4);
+                                        Variant element = array.GetElement(l);
+                                        Variant decoded = FileSystem.getVariant(module, null, element, bytes, ref bufferIndex, StringIsFixedLength, ref stringIndex);
+                                        array.SetElement(l, decoded);
                                     }
-                                    variable.SetValue(Variant.CreateArray(array3));
+                                    variable.SetValue(Variant.CreateArray(array));
                                 }
                                 break;
                         }
@@ -1895,22 +1891,22 @@ namespace VBARuntime.Runtime
         {
             if (isVariant)
             {
-                object obj2 = variable.ToObject();
+                object value = variable.ToObject();
                 Variant result;
                 try
                 {
-                    MSVB.FileSystem.FileGetObject(fileNumber, ref obj2, recordNumber);
-                    if (obj2 == null)
+                    MSVB.FileSystem.FileGetObject(fileNumber, ref value, recordNumber);
+                    if (value == null)
                     {
                         result = Variant.CreateEmpty();
                     }
-                    else if (obj2 is DBNull)
+                    else if (value is DBNull)
                     {
                         result = Variant.CreateNull();
                     }
                     else
                     {
-                        result = Variant.FromObject(obj2);
+                        result = Variant.FromObject(value);
                     }
                 }
                 catch (Exception)
@@ -1921,27 +1917,26 @@ namespace VBARuntime.Runtime
                 return result;
             }
             VariantTypeCode typeCode = variable.GetTypeCode();
-            VariantTypeCode variantTypeCode = typeCode;
-            switch (variantTypeCode)
+            switch (typeCode)
             {
                 case VariantTypeCode.Object:
                     {
-                        DllWrapper.UDTArrayHelper uDTArrayHelper = null;
+                        DllWrapper.UDTArrayHelper udtArrayHelper = null;
                         if (obj is VBARuntime.Model.UDTArray)
                         {
-                            VBARuntime.Model.UDTArray uDTArray = (VBARuntime.Model.UDTArray)obj;
-                            uDTArrayHelper = new DllWrapper.UDTArrayHelper(uDTArray);
-                            for (int i = 0; i < uDTArrayHelper.Count; i++)
+                            VBARuntime.Model.UDTArray udtArray = (VBARuntime.Model.UDTArray)obj;
+                            udtArrayHelper = new DllWrapper.UDTArrayHelper(udtArray);
+                            for (int i = 0; i < udtArrayHelper.Count; i++)
                             {
-                                int[] indices = uDTArrayHelper.GetIndices(i);
-                                object element = uDTArray.GetElement(indices);
+                                int[] indices = udtArrayHelper.GetIndices(i);
+                                object element = udtArray.GetElement(indices);
                                 Variant variant = Variant.FromObject(element);
                                 FileSystem.fileGet(fileNumber, element, variant, module, recordNumber, false, StringIsFixedLength, ref start, ref length);
                             }
                         }
                         else if (!(obj is Array))
                         {
-                            long num = recordNumber;
+                            long fieldRecordNumber = recordNumber;
                             FieldInfo[] fields = obj.GetType().GetFields();
                             for (int j = 0; j < fields.Length; j++)
                             {
@@ -1950,7 +1945,7 @@ namespace VBARuntime.Runtime
                                 {
                                     Variant variant2 = Variant.FromObject(value);
                                     variant2.ChangeValue();
-                                    int num2 = 0;
+                                    int fieldLength = 0;
                                     typeCode = variant2.GetTypeCode();
                                     switch (typeCode)
                                     {
@@ -1969,14 +1964,14 @@ namespace VBARuntime.Runtime
                                         case VariantTypeCode.Array:
                                         case VariantTypeCode.UDT:
                                             {
-                                                Variant value2 = FileSystem.fileGet(fileNumber, value, variant2, module, recordNumber, isVariant, StringIsFixedLength, ref start, ref num2);
+                                                Variant value2 = FileSystem.fileGet(fileNumber, value, variant2, module, recordNumber, isVariant, StringIsFixedLength, ref start, ref fieldLength);
                                                 fields[j].SetValue(obj, value2);
                                                 break;
                                             }
                                     }
-                                    if (num != -1L)
+                                    if (fieldRecordNumber != -1L)
                                     {
-                                        num += (long)num2;
+                                        fieldRecordNumber += (long)fieldLength;
                                     }
                                 }
                             }
@@ -1988,120 +1983,120 @@ namespace VBARuntime.Runtime
                 // full size.
                 case VariantTypeCode.Byte:
                     {
-                        byte value3 = 0;
+                        byte value = 0;
                         try
                         {
-                            MSVB.FileSystem.FileGet(fileNumber, ref value3, recordNumber);
+                            MSVB.FileSystem.FileGet(fileNumber, ref value, recordNumber);
                         }
                         catch (EndOfStreamException)
                         {
                         }
                         length = 1;
-                        return Variant.CreateByte(value3);
+                        return Variant.CreateByte(value);
                     }
                 case VariantTypeCode.Boolean:
                     {
-                        bool value4 = false;
+                        bool value = false;
                         try
                         {
-                            MSVB.FileSystem.FileGet(fileNumber, ref value4, recordNumber);
+                            MSVB.FileSystem.FileGet(fileNumber, ref value, recordNumber);
                         }
                         catch (EndOfStreamException)
                         {
                         }
                         length = 1;
-                        return Variant.CreateBoolean(value4);
+                        return Variant.CreateBoolean(value);
                     }
                 case VariantTypeCode.Integer:
                     {
-                        short value5 = 0;
+                        short value = 0;
                         try
                         {
-                            MSVB.FileSystem.FileGet(fileNumber, ref value5, recordNumber);
+                            MSVB.FileSystem.FileGet(fileNumber, ref value, recordNumber);
                         }
                         catch (EndOfStreamException)
                         {
                         }
                         length = 2;
-                        return Variant.CreateInteger(value5);
+                        return Variant.CreateInteger(value);
                     }
                 case VariantTypeCode.Long:
                     {
-                        int value6 = 0;
+                        int value = 0;
                         try
                         {
-                            MSVB.FileSystem.FileGet(fileNumber, ref value6, recordNumber);
+                            MSVB.FileSystem.FileGet(fileNumber, ref value, recordNumber);
                         }
                         catch (EndOfStreamException)
                         {
                         }
                         length = 4;
-                        return Variant.CreateLong(value6);
+                        return Variant.CreateLong(value);
                     }
                 case VariantTypeCode.LongLong:
                     {
-                        long value7 = 0L;
+                        long value = 0L;
                         try
                         {
-                            MSVB.FileSystem.FileGet(fileNumber, ref value7, recordNumber);
+                            MSVB.FileSystem.FileGet(fileNumber, ref value, recordNumber);
                         }
                         catch (EndOfStreamException)
                         {
                         }
                         length = 8;
-                        return Variant.CreateLongLong(value7);
+                        return Variant.CreateLongLong(value);
                     }
                 case VariantTypeCode.Single:
                     {
-                        float value8 = 0f;
+                        float value = 0f;
                         try
                         {
-                            MSVB.FileSystem.FileGet(fileNumber, ref value8, recordNumber);
+                            MSVB.FileSystem.FileGet(fileNumber, ref value, recordNumber);
                         }
                         catch (EndOfStreamException)
                         {
                         }
                         length = 4;
-                        return Variant.CreateSingle(value8);
+                        return Variant.CreateSingle(value);
                     }
                 case VariantTypeCode.Double:
                     {
-                        double value9 = 0.0;
+                        double value = 0.0;
                         try
                         {
-                            MSVB.FileSystem.FileGet(fileNumber, ref value9, recordNumber);
+                            MSVB.FileSystem.FileGet(fileNumber, ref value, recordNumber);
                         }
                         catch (EndOfStreamException)
                         {
                         }
                         length = 8;
-                        return Variant.CreateDouble(value9);
+                        return Variant.CreateDouble(value);
                     }
                 case VariantTypeCode.Currency:
                     {
-                        long value10 = 0L;
+                        long value = 0L;
                         try
                         {
-                            MSVB.FileSystem.FileGet(fileNumber, ref value10, recordNumber);
+                            MSVB.FileSystem.FileGet(fileNumber, ref value, recordNumber);
                         }
                         catch (EndOfStreamException)
                         {
                         }
                         length = 8;
-                        return Variant.CreateCurrency(value10);
+                        return Variant.CreateCurrency(value);
                     }
                 case VariantTypeCode.Decimal:
                     {
-                        decimal value11 = default(decimal);
+                        decimal value = default(decimal);
                         try
                         {
-                            MSVB.FileSystem.FileGet(fileNumber, ref value11, recordNumber);
+                            MSVB.FileSystem.FileGet(fileNumber, ref value, recordNumber);
                         }
                         catch (EndOfStreamException)
                         {
                         }
                         length = 16;
-                        return Variant.CreateDecimal(value11);
+                        return Variant.CreateDecimal(value);
                     }
                 case VariantTypeCode.String:
                 case VariantTypeCode.FixedLengthString:
@@ -2112,41 +2107,41 @@ namespace VBARuntime.Runtime
                         if (start < StringIsFixedLength.Length)
                         {
                             string text = variable.ToString();
-                            int num3 = StringIsFixedLength[start++];
-                            short num4 = 0;
+                            int fixedLength = StringIsFixedLength[start++];
+                            short byteLength = 0;
                             if (text != null)
                             {
-                                num4 = (short)Encoding.Default.GetBytes(text).Length;
-                                if (num3 > 0)
+                                byteLength = (short)Encoding.Default.GetBytes(text).Length;
+                                if (fixedLength > 0)
                                 {
-                                    text = new string('\0', num3);
-                                    num4 = (short)num3;
+                                    text = new string('\0', fixedLength);
+                                    byteLength = (short)fixedLength;
                                 }
                             }
-                            if (num3 == 0)
+                            if (fixedLength == 0)
                             {
                                 // The text follows its length, so it is read from there.
-                                MSVB.FileSystem.FileGet(fileNumber, ref num4, recordNumber);
+                                MSVB.FileSystem.FileGet(fileNumber, ref byteLength, recordNumber);
                                 recordNumber = -1L;
-                                text = new string('\0', (int)num4);
+                                text = new string('\0', (int)byteLength);
                             }
                             MSVB.FileSystem.FileGet(fileNumber, ref text, recordNumber, true);
                             byte[] bytes = Encoding.Default.GetBytes(text);
-                            if (bytes.Length < (int)num4)
+                            if (bytes.Length < (int)byteLength)
                             {
-                                text += new string('\0', (int)num4 - bytes.Length);
+                                text += new string('\0', (int)byteLength - bytes.Length);
                             }
                             // The 2-byte prefix counts toward the length only for variable-length
                             // strings. For example, a 5-byte variable string gives 7.
-                            length = (int)num4 + ((num3 > 0) ? 0 : 2);
+                            length = (int)byteLength + ((fixedLength > 0) ? 0 : 2);
                             return Variant.CreateString(text);
                         }
                         string text2 = variable.ToString();
                         MSVB.FileSystem.FileGet(fileNumber, ref text2, recordNumber, false);
                         if (text2 != null)
                         {
-                            byte[] bytes2 = Encoding.Default.GetBytes(text2);
-                            length = bytes2.Length;
+                            byte[] bytes = Encoding.Default.GetBytes(text2);
+                            length = bytes.Length;
                         }
                         else
                         {
@@ -2159,18 +2154,18 @@ namespace VBARuntime.Runtime
                         VBARuntime.Model.VariantArray array = variable.GetArray();
                         for (int k = array.GetLowerBound(); k <= array.GetUpperBound(); k++)
                         {
-                            Variant element2 = array.GetElement(k);
-                            Variant element3 = FileSystem.fileGet(fileNumber, null, element2, module, recordNumber, isVariant, StringIsFixedLength, ref start, ref length);
-                            array.SetElement(k, element3);
+                            Variant element = array.GetElement(k);
+                            Variant read = FileSystem.fileGet(fileNumber, null, element, module, recordNumber, isVariant, StringIsFixedLength, ref start, ref length);
+                            array.SetElement(k, read);
                         }
                         return Variant.CreateArray(array);
                     }
                 case VariantTypeCode.Date:
                     {
-                        DateTime value12 = variable.ToDate();
+                        DateTime value = variable.ToDate();
                         try
                         {
-                            MSVB.FileSystem.FileGet(fileNumber, ref value12, recordNumber);
+                            MSVB.FileSystem.FileGet(fileNumber, ref value, recordNumber);
                         }
                         catch (ArgumentException)
                         {
@@ -2180,7 +2175,7 @@ namespace VBARuntime.Runtime
                         {
                         }
                         length = 8;
-                        return Variant.CreateDate(value12);
+                        return Variant.CreateDate(value);
                     }
                 default:
                     return Variant.CreateNull();
@@ -2227,10 +2222,10 @@ namespace VBARuntime.Runtime
         /// </summary>
         private static string getPrintString(Variant value)
         {
-            Variant variant;
-            if (value.GetDefaultMemberValueNoThrow(out variant))
+            Variant defaultValue;
+            if (value.GetDefaultMemberValueNoThrow(out defaultValue))
             {
-                value = variant;
+                value = defaultValue;
             }
             VariantTypeCode typeCode = value.GetTypeCode();
             switch (typeCode)
@@ -2248,42 +2243,42 @@ namespace VBARuntime.Runtime
                 case VariantTypeCode.Currency:
                 case VariantTypeCode.Decimal:
                     {
-                        bool flag = false;
+                        bool isNegative = false;
                         typeCode = value.GetTypeCode();
                         switch (typeCode)
                         {
                             case VariantTypeCode.Integer:
                                 if (value.ToInteger() < 0)
                                 {
-                                    flag = true;
+                                    isNegative = true;
                                 }
                                 break;
                             case VariantTypeCode.Long:
                                 if (value.ToLong() < 0)
                                 {
-                                    flag = true;
+                                    isNegative = true;
                                 }
                                 break;
                             case VariantTypeCode.LongLong:
                                 if (value.ToLongLong() < 0L)
                                 {
-                                    flag = true;
+                                    isNegative = true;
                                 }
                                 break;
                             case VariantTypeCode.Single:
                                 if (value.ToSingle() < 0f)
                                 {
-                                    flag = true;
+                                    isNegative = true;
                                 }
                                 break;
                             case VariantTypeCode.Double:
                                 if (value.ToDouble() < 0.0)
                                 {
-                                    flag = true;
+                                    isNegative = true;
                                 }
                                 break;
                         }
-                        if (flag)
+                        if (isNegative)
                         {
                             return value.ToString() + " ";
                         }
@@ -2306,8 +2301,7 @@ namespace VBARuntime.Runtime
         private static object getWriteString(Variant value)
         {
             VariantTypeCode typeCode = value.GetTypeCode();
-            VariantTypeCode variantTypeCode = typeCode;
-            switch (variantTypeCode)
+            switch (typeCode)
             {
                 case VariantTypeCode.Empty:
                     return "";
@@ -2341,7 +2335,7 @@ namespace VBARuntime.Runtime
         /// Preformats a value for the Print path of Write: strings and objects are quoted, an
         /// Object whose default property is Empty gives "", and errors become #ERROR n#.
         /// </summary>
-        private static object getWriteString2(Variant value)
+        private static object getPreformattedWriteString(Variant value)
         {
             VariantTypeCode typeCode = value.GetTypeCode();
             switch (typeCode)
@@ -2430,69 +2424,67 @@ namespace VBARuntime.Runtime
             {
                 case VariantTypeCode.Boolean:
                     {
-                        byte[] second = BitConverter.GetBytes(v.ToBoolean());
-                        result = result.Concat(second).ToArray<byte>();
+                        byte[] bytes = BitConverter.GetBytes(v.ToBoolean());
+                        result = result.Concat(bytes).ToArray<byte>();
                         return;
                     }
                 case VariantTypeCode.Byte:
                     {
-                        byte[] second2 = new byte[]
+                        byte[] bytes = new byte[]
                         {
                             v.ToByte()
                         };
-                        result = result.Concat(second2).ToArray<byte>();
+                        result = result.Concat(bytes).ToArray<byte>();
                         return;
                     }
                 case VariantTypeCode.Integer:
                     {
-                        byte[] second3 = BitConverter.GetBytes(v.ToInteger());
-                        result = result.Concat(second3).ToArray<byte>();
+                        byte[] bytes = BitConverter.GetBytes(v.ToInteger());
+                        result = result.Concat(bytes).ToArray<byte>();
                         return;
                     }
                 case VariantTypeCode.Long:
                     {
-                        byte[] second4 = BitConverter.GetBytes(v.ToLong());
-                        result = result.Concat(second4).ToArray<byte>();
+                        byte[] bytes = BitConverter.GetBytes(v.ToLong());
+                        result = result.Concat(bytes).ToArray<byte>();
                         return;
                     }
                 case VariantTypeCode.LongLong:
                     {
-                        byte[] second5 = BitConverter.GetBytes(v.ToLongLong());
-                        result = result.Concat(second5).ToArray<byte>();
+                        byte[] bytes = BitConverter.GetBytes(v.ToLongLong());
+                        result = result.Concat(bytes).ToArray<byte>();
                         return;
                     }
                 case VariantTypeCode.Single:
                     {
-                        byte[] second6 = BitConverter.GetBytes(v.ToSingle());
-                        result = result.Concat(second6).ToArray<byte>();
+                        byte[] bytes = BitConverter.GetBytes(v.ToSingle());
+                        result = result.Concat(bytes).ToArray<byte>();
                         return;
                     }
                 case VariantTypeCode.Double:
                     {
-                        byte[] second7 = BitConverter.GetBytes(v.ToDouble());
-                        result = result.Concat(second7).ToArray<byte>();
+                        byte[] bytes = BitConverter.GetBytes(v.ToDouble());
+                        result = result.Concat(bytes).ToArray<byte>();
                         return;
                     }
                 case VariantTypeCode.Currency:
                     {
-                        byte[] second8 = BitConverter.GetBytes(v.ToCurrencyValue());
-                        result = result.Concat(second8).ToArray<byte>();
+                        byte[] bytes = BitConverter.GetBytes(v.ToCurrencyValue());
+                        result = result.Concat(bytes).ToArray<byte>();
                         return;
                     }
                 case VariantTypeCode.Decimal:
                     {
-                        byte[] second9 = new byte[16];
-                        // The 16-byte buffer is replaced by the 8 bytes of the value as a long, so
-                        // a Decimal adds 8 bytes here.
-                        second9 = BitConverter.GetBytes(v.ToLongLong());
-                        result = result.Concat(second9).ToArray<byte>();
+                        // Only the 8 bytes of the value as a long are written, so a Decimal adds 8
+                        // bytes here, not 16.
+                        byte[] bytes = BitConverter.GetBytes(v.ToLongLong());
+                        result = result.Concat(bytes).ToArray<byte>();
                         return;
                     }
                 case VariantTypeCode.Date:
                     {
-                        byte[] second10 = new byte[8];
-                        second10 = BitConverter.GetBytes(v.ToDate().ToOADate());
-                        result = result.Concat(second10).ToArray<byte>();
+                        byte[] bytes = BitConverter.GetBytes(v.ToDate().ToOADate());
+                        result = result.Concat(bytes).ToArray<byte>();
                         return;
                     }
                 case VariantTypeCode.String:
@@ -2539,13 +2531,12 @@ namespace VBARuntime.Runtime
             }
             if (start < StringIsFixedLength.Length)
             {
-                bool flag = 0 < StringIsFixedLength[start++];
+                bool isFixedLength = 0 < StringIsFixedLength[start++];
                 byte[] bytes = Encoding.Default.GetBytes(v.ToString());
-                short value2 = (short)bytes.Length;
-                if (!flag)
+                short lengthPrefix = (short)bytes.Length;
+                if (!isFixedLength)
                 {
-                    byte[] second11 = new byte[2];
-                    second11 = BitConverter.GetBytes(value2);
+                    byte[] second11 = BitConverter.GetBytes(lengthPrefix);
                     result = result.Concat(second11).ToArray<byte>();
                 }
                 result = result.Concat(bytes).ToArray<byte>();
@@ -2560,7 +2551,7 @@ namespace VBARuntime.Runtime
         /// consumed, and start advances once per string entry. Reading past the end of the buffer
         /// raises the BitConverter or GetString exception.
         /// </summary>
-        private static Variant getVariant(RuntimeModuleBase module, object obj, Variant v, byte[] ar3, ref int startIndex, int[] StringIsFixedLength, ref int start)
+        private static Variant getVariant(RuntimeModuleBase module, object obj, Variant v, byte[] buffer, ref int startIndex, int[] StringIsFixedLength, ref int start)
         {
             VariantTypeCode typeCode;
             Variant result;
@@ -2577,9 +2568,9 @@ namespace VBARuntime.Runtime
                             for (int j = 0; j < uDTArrayHelper.Count; j++)
                             {
                                 int[] indices = uDTArrayHelper.GetIndices(j);
-                                object element3 = uDTArray.GetElement(indices);
-                                Variant variant = Variant.FromObject(element3);
-                                FileSystem.getVariant(module, element3, variant, ar3, ref startIndex, StringIsFixedLength, ref start);
+                                object element = uDTArray.GetElement(indices);
+                                Variant variant = Variant.FromObject(element);
+                                FileSystem.getVariant(module, element, variant, buffer, ref startIndex, StringIsFixedLength, ref start);
                             }
                             DllWrapper.ToVariant(module, obj, ref result);
                         }
@@ -2611,7 +2602,7 @@ namespace VBARuntime.Runtime
                                         case VariantTypeCode.Array:
                                         case VariantTypeCode.UDT:
                                             {
-                                                Variant value2 = FileSystem.getVariant(module, value, variant2, ar3, ref startIndex, StringIsFixedLength, ref start);
+                                                Variant value2 = FileSystem.getVariant(module, value, variant2, buffer, ref startIndex, StringIsFixedLength, ref start);
                                                 fields[k].SetValue(obj, value2);
                                                 break;
                                             }
@@ -2623,82 +2614,82 @@ namespace VBARuntime.Runtime
                         return result;
                     }
                 case VariantTypeCode.Boolean:
-                    result = Variant.CreateBoolean(BitConverter.ToBoolean(ar3, startIndex));
+                    result = Variant.CreateBoolean(BitConverter.ToBoolean(buffer, startIndex));
                     startIndex++;
                     return result;
                 case VariantTypeCode.Byte:
-                    result = Variant.CreateByte(ar3[startIndex]);
+                    result = Variant.CreateByte(buffer[startIndex]);
                     startIndex++;
                     return result;
                 case VariantTypeCode.Integer:
-                    result = Variant.CreateInteger(BitConverter.ToInt16(ar3, startIndex));
+                    result = Variant.CreateInteger(BitConverter.ToInt16(buffer, startIndex));
                     startIndex += 2;
                     return result;
                 case VariantTypeCode.Long:
-                    result = Variant.CreateLong(BitConverter.ToInt32(ar3, startIndex));
+                    result = Variant.CreateLong(BitConverter.ToInt32(buffer, startIndex));
                     startIndex += 4;
                     return result;
                 case VariantTypeCode.LongLong:
-                    result = Variant.CreateLongLong(BitConverter.ToInt64(ar3, startIndex));
+                    result = Variant.CreateLongLong(BitConverter.ToInt64(buffer, startIndex));
                     startIndex += 8;
                     return result;
                 case VariantTypeCode.Single:
-                    result = Variant.CreateSingle(BitConverter.ToSingle(ar3, startIndex));
+                    result = Variant.CreateSingle(BitConverter.ToSingle(buffer, startIndex));
                     startIndex += 4;
                     return result;
                 case VariantTypeCode.Double:
-                    result = Variant.CreateDouble(BitConverter.ToDouble(ar3, startIndex));
+                    result = Variant.CreateDouble(BitConverter.ToDouble(buffer, startIndex));
                     startIndex += 8;
                     return result;
                 case VariantTypeCode.Currency:
-                    result = Variant.CreateCurrency(BitConverter.ToInt64(ar3, startIndex));
+                    result = Variant.CreateCurrency(BitConverter.ToInt64(buffer, startIndex));
                     startIndex += 8;
                     return result;
                 case VariantTypeCode.Decimal:
                     // A Decimal is taken from the first 8 bytes, but 16 are skipped.
-                    result = Variant.CreateDecimal(BitConverter.ToUInt64(ar3, startIndex));
+                    result = Variant.CreateDecimal(BitConverter.ToUInt64(buffer, startIndex));
                     startIndex += 16;
                     return result;
                 case VariantTypeCode.String:
                     {
-                        bool flag = false;
+                        bool isFixedLength = false;
                         if (start < StringIsFixedLength.Length)
                         {
-                            flag = (0 < StringIsFixedLength[start++]);
+                            isFixedLength = (0 < StringIsFixedLength[start++]);
                         }
-                        int num = 0;
+                        int byteCount = 0;
                         // A fixed string's size is taken from the byte length of the variable's
                         // current value; a variable string reads its 2-byte length from the buffer
                         // first.
-                        if (flag)
+                        if (isFixedLength)
                         {
-                            num = Encoding.Default.GetBytes(v.ToString()).Length;
+                            byteCount = Encoding.Default.GetBytes(v.ToString()).Length;
                         }
                         else
                         {
-                            num = BitConverter.ToInt16(ar3, startIndex);
+                            byteCount = BitConverter.ToInt16(buffer, startIndex);
                             startIndex += 2;
                         }
-                        result = Variant.CreateString(Encoding.Default.GetString(ar3, startIndex, num));
-                        startIndex += num;
+                        result = Variant.CreateString(Encoding.Default.GetString(buffer, startIndex, byteCount));
+                        startIndex += byteCount;
                         return result;
                     }
                 case VariantTypeCode.Array:
                     {
                         VBARuntime.Model.VariantArray array = v.GetArray();
-                        int[] array2 = new int[1];
+                        int[] elementFixedLength = new int[1];
                         // Every element of a string array uses the one fixed-length entry taken
                         // here; other arrays pass 0 to each element.
                         if (start < StringIsFixedLength.Length && 0 < array.Length && array.GetElement(array.GetLowerBound()).GetTypeCode() == VariantTypeCode.String)
                         {
-                            array2[0] = StringIsFixedLength[start++];
+                            elementFixedLength[0] = StringIsFixedLength[start++];
                         }
                         for (int i = array.GetLowerBound(); i <= array.GetUpperBound(); i++)
                         {
                             Variant element = array.GetElement(i);
-                            int num2 = 0;
-                            Variant element2 = FileSystem.getVariant(module, obj, element, ar3, ref startIndex, array2, ref num2);
-                            array.SetElement(i, element2);
+                            int elementStart = 0;
+                            Variant decoded = FileSystem.getVariant(module, obj, element, buffer, ref startIndex, elementFixedLength, ref elementStart);
+                            array.SetElement(i, decoded);
                         }
                         result = Variant.CreateArray(array);
                         return result;
