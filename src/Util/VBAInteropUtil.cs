@@ -303,7 +303,7 @@ namespace VBARuntime.Util
                 case unchecked((int)0x80020008): runtimeError = 458; break;// DISP_E_BADVARTYPE
                 case unchecked((int)0x80020009): runtimeError = 440; break;// DISP_E_EXCEPTION
                 case unchecked((int)0x8002000A): runtimeError = 6; break;// DISP_E_OVERFLOW
-                case unchecked((int)0x8002000B): runtimeError = 9; break;// DISP_E_BADINDEX
+                case unchecked((int)0x8002000B): runtimeError = VBARtError.SubscriptOutOfRange; break;// DISP_E_BADINDEX
                 case unchecked((int)0x8002000C): runtimeError = 447; break;// DISP_E_UNKNOWNLCID
                 case unchecked((int)0x8002000D): runtimeError = 10; break;// DISP_E_ARRAYISLOCKED
                 case unchecked((int)0x8002000E): runtimeError = 450; break;// DISP_E_BADPARAMCOUNT
@@ -313,7 +313,7 @@ namespace VBARuntime.Util
                 case unchecked((int)0x80028017): runtimeError = 461; break;// TYPE_E_LIBNOTREGISTERED
                 case unchecked((int)0x8002802F): runtimeError = 453; break;// TYPE_E_DLLFUNCTIONNOTFOUND
                 case unchecked((int)0x80028CA0): runtimeError = 13; break;// TYPE_E_TYPEMISMATCH
-                case unchecked((int)0x80028CA1): runtimeError = 9; break;// TYPE_E_OUTOFBOUNDS
+                case unchecked((int)0x80028CA1): runtimeError = VBARtError.SubscriptOutOfRange; break;// TYPE_E_OUTOFBOUNDS
                 case unchecked((int)0x80028CA2): runtimeError = 57; break;// TYPE_E_IOERROR
                 case unchecked((int)0x80028CA3): runtimeError = 322; break;// TYPE_E_CANTCREATETMPFILE
                 case unchecked((int)0x80029C4A): runtimeError = 48; break;// TYPE_E_CANTLOADLIBRARY
@@ -382,49 +382,49 @@ namespace VBARuntime.Util
                 return "ErrObject";
             }
 
-            object newObj = obj;
+            object originalObj = obj;
             bool isCustomModule = false;
 
             // カスタムモジュールかどうか
             if (obj != null)
             {
-                IVBAComObject vbacom_if_IVBAComObject = obj as IVBAComObject;
-                if (vbacom_if_IVBAComObject != null)
+                IVBAComObject vbaComObj = obj as IVBAComObject;
+                if (vbaComObj != null)
                 {
-                    if (vbacom_if_IVBAComObject.GetRuntimeModuleBase() != null)
+                    if (vbaComObj.GetRuntimeModuleBase() != null)
                     {
                         // The module name overrides the caller's default even when a COM object is
                         // found later.
-                        defaultName = ((IVBAComObject)(vbacom_if_IVBAComObject)).GetRuntimeModuleBase().ModuleName;
+                        defaultName = vbaComObj.GetRuntimeModuleBase().ModuleName;
                     }
                     // The COM object of a module's base is preferred over the wrapper's own
                     // GetComObject.
-                    if ((((IVBAComObject)(vbacom_if_IVBAComObject)).GetRuntimeModuleBase() != null) &&
-                        (((IVBAComObject)(vbacom_if_IVBAComObject)).GetRuntimeModuleBase().BaseComObject != null) &&
-                        (((IVBAComObject)(((IVBAComObject)(vbacom_if_IVBAComObject)).GetRuntimeModuleBase().BaseComObject)).GetComObject() != null))
+                    if ((vbaComObj.GetRuntimeModuleBase() != null) &&
+                        (vbaComObj.GetRuntimeModuleBase().BaseComObject != null) &&
+                        (vbaComObj.GetRuntimeModuleBase().BaseComObject.GetComObject() != null))
                     {
-                        obj = ((IVBAComObject)(((IVBAComObject)(vbacom_if_IVBAComObject)).GetRuntimeModuleBase().BaseComObject)).GetComObject();
+                        obj = vbaComObj.GetRuntimeModuleBase().BaseComObject.GetComObject();
                     }
                     else
                     {
-                        obj = ((IVBAComObject)(vbacom_if_IVBAComObject)).GetComObject();
+                        obj = vbaComObj.GetComObject();
                     }
                 }
                 else
                 {
-                    RuntimeModuleBase vbacom_if_RuntimeModuleBase = obj as RuntimeModuleBase;
-                    if (vbacom_if_RuntimeModuleBase != null)
+                    RuntimeModuleBase runtimeModule = obj as RuntimeModuleBase;
+                    if (runtimeModule != null)
                     {
                         // Only a bare RuntimeModuleBase sets this flag. A module reached through
                         // IVBAComObject does not, so the "_UserForm" substitution skips it.
                         isCustomModule = true;
-                        defaultName = ((RuntimeModuleBase)vbacom_if_RuntimeModuleBase).ModuleName;
+                        defaultName = runtimeModule.ModuleName;
                     }
-                    if ((vbacom_if_RuntimeModuleBase != null) &&
-                        (((RuntimeModuleBase)vbacom_if_RuntimeModuleBase).BaseComObject != null) &&
-                        (((IVBAComObject)(((RuntimeModuleBase)vbacom_if_RuntimeModuleBase).BaseComObject)).GetComObject() != null))
+                    if ((runtimeModule != null) &&
+                        (runtimeModule.BaseComObject != null) &&
+                        (runtimeModule.BaseComObject.GetComObject() != null))
                     {
-                        obj = ((IVBAComObject)(((RuntimeModuleBase)vbacom_if_RuntimeModuleBase).BaseComObject)).GetComObject();
+                        obj = runtimeModule.BaseComObject.GetComObject();
                     }
                 }
             }
@@ -443,7 +443,7 @@ namespace VBARuntime.Util
             {
                 // The IDispatch test is made on the argument as passed in. The pointer and type
                 // info below come from the underlying COM object that replaced it.
-                if (IsIDispatchFunction(newObj))
+                if (IsIDispatchFunction(originalObj))
                 {
                     // IDispatch取得
                     pUnkForObj = Marshal.GetIDispatchForObject(obj);
@@ -566,7 +566,7 @@ namespace VBARuntime.Util
 
             // The original argument is kept because IsIDispatchFunction is given the object before
             // unwrapping.
-            object newObj = obj;
+            object originalObj = obj;
             obj = GetComObject(obj);
 
             if (obj == null || !Marshal.IsComObject(obj))
@@ -579,7 +579,7 @@ namespace VBARuntime.Util
             ITypeInfo iTypeInfoForObj = null;
             try
             {
-                if (IsIDispatchFunction(newObj))
+                if (IsIDispatchFunction(originalObj))
                 {
                     // IDispatch取得
                     pUnkForObj = Marshal.GetIDispatchForObject(obj);
