@@ -652,7 +652,7 @@ namespace VBARuntime.Model
             {
                 return Variant.CreateObject(value.GetObject());
             }
-            throw VBARuntime.Runtime.VBARuntimeException.CreateException(424);//Object required
+            throw VBARuntime.Runtime.VBARuntimeException.CreateException(VBARuntime.Runtime.VBARtError.ObjectRequired);//Object required
         }
         public static Variant CreateVariantObject(Variant value)
         {
@@ -756,7 +756,7 @@ namespace VBARuntime.Model
         /// <returns></returns>
         public bool IsNumericType(bool getDefaultPropertyValue)
         {
-            return IsVariantType(getDefaultPropertyValue, delegate(Variant constVar)
+            return MatchesType(getDefaultPropertyValue, delegate(Variant constVar)
             {
                 switch (constVar.GetTypeCode())
                 {
@@ -787,7 +787,7 @@ namespace VBARuntime.Model
         /// The type test runs on the value itself first. Only when it fails and default-property
         /// lookup was requested is a COM object's default member evaluated and tested instead.
         /// </summary>
-        private bool IsVariantType(bool getDefaultPropertyValue, TypeChekcer typeChecker)
+        private bool MatchesType(bool getDefaultPropertyValue, TypeChekcer typeChecker)
         {
             if (typeChecker(this))
             {
@@ -822,7 +822,7 @@ namespace VBARuntime.Model
         /// <returns></returns>
         public bool IsDateType(bool getDefaultPropertyValue)
         {
-            return IsVariantType(getDefaultPropertyValue, delegate(Variant constVar)
+            return MatchesType(getDefaultPropertyValue, delegate(Variant constVar)
             {
                 return VariantTypeCode.Date == constVar.GetTypeCode();
             }
@@ -844,7 +844,7 @@ namespace VBARuntime.Model
         /// <returns></returns>
         public bool IsBooleanType(bool getDefaultPropertyValue)
         {
-            return IsVariantType(getDefaultPropertyValue, delegate(Variant constVar)
+            return MatchesType(getDefaultPropertyValue, delegate(Variant constVar)
             {
                 return VariantTypeCode.Boolean == constVar.GetTypeCode();
             }
@@ -866,7 +866,7 @@ namespace VBARuntime.Model
         /// <returns></returns>
         public bool IsArrayType(bool getDefaultPropertyValue)
         {
-            return IsVariantType(getDefaultPropertyValue, delegate(Variant constVar)
+            return MatchesType(getDefaultPropertyValue, delegate(Variant constVar)
             {
                 return VariantTypeCode.Array == constVar.GetTypeCode();
             }
@@ -899,7 +899,7 @@ namespace VBARuntime.Model
         /// <returns></returns>
         public bool IsEmptyType(bool getDefaultPropertyValue)
         {
-            return IsVariantType(getDefaultPropertyValue, delegate(Variant constVar)
+            return MatchesType(getDefaultPropertyValue, delegate(Variant constVar)
             {
                 return constVar.GetTypeCode() == VariantTypeCode.Empty;
             }
@@ -921,7 +921,7 @@ namespace VBARuntime.Model
         /// <returns></returns>
         public bool IsNullType(bool getDefaultPropertyValue)
         {
-            return IsVariantType(getDefaultPropertyValue, delegate(Variant constVar)
+            return MatchesType(getDefaultPropertyValue, delegate(Variant constVar)
             {
                 return VariantTypeCode.Null == constVar.GetTypeCode();
             }
@@ -943,7 +943,7 @@ namespace VBARuntime.Model
         /// <returns></returns>
         public bool IsErrorType(bool getDefaultPropertyValue)
         {
-            return IsVariantType(getDefaultPropertyValue, delegate(Variant constVar)
+            return MatchesType(getDefaultPropertyValue, delegate(Variant constVar)
             {
                 var typeCode = constVar.GetTypeCode();
                 if (typeCode == VariantTypeCode.Error || typeCode == VariantTypeCode.Missing)
@@ -1163,7 +1163,7 @@ namespace VBARuntime.Model
         /// <returns></returns>
         public object ObjectValue()
         {
-            return (object)objValue;
+            return objValue;
         }
         /// <summary>
         /// Array型から値を取り出す
@@ -1506,7 +1506,7 @@ namespace VBARuntime.Model
                 // call below only changes the local copy. The write shares the box with other
                 // references.
                 var refData = this.objValue as ByRefVariant;
-                var byRefVar = (refData).Value;
+                var byRefVar = refData.Value;
                 bool isSet = byRefVar.SetObjectTypeInner(objType);
                 refData.Value = byRefVar;
                 if (isSet)
@@ -2131,12 +2131,12 @@ namespace VBARuntime.Model
         /// <summary>
         /// ブール型に変換する
         /// </summary>
-        /// <param name="valueType">文字列型の変数</param>
+        /// <param name="text">文字列型の変数</param>
         /// <returns></returns>
-        private bool ToBoolean(string valueType)
+        private bool ToBoolean(string text)
         {
             // A null string is an invalid procedure call here, not a type mismatch.
-            if (valueType == null)
+            if (text == null)
             {
                 throwInvalidProcedureCallOrArgument();
                 return false;
@@ -2145,28 +2145,28 @@ namespace VBARuntime.Model
             bool bDate = false;
             // A "#...#" literal is only compared case-sensitively with TRUE or FALSE. Anything
             // else inside the hashes is a type mismatch rather than a number.
-            if (valueType.StartsWith("#") && valueType.EndsWith("#"))
+            if (text.StartsWith("#") && text.EndsWith("#"))
             {
                 bDate = true;
-                valueType = valueType.Substring(1, valueType.Length - 2);
+                text = text.Substring(1, text.Length - 2);
             }
             // Upper-casing only happens when the length matches TRUE or FALSE; other strings go
             // straight to numeric parsing. "true" becomes true, and "2" is true because it is
             // non-zero.
-            if (Variant.UpperTrueString.Length == valueType.Length
-                || Variant.UpperFalseString.Length == valueType.Length)
+            if (Variant.UpperTrueString.Length == text.Length
+                || Variant.UpperFalseString.Length == text.Length)
             {
                 if (false == bDate)
                 {
-                    valueType = valueType.ToUpper();//ここでToUpper
+                    text = text.ToUpper();//ここでToUpper
                 }
             }
-            int nCmpFlag = valueType.CompareTo(Variant.UpperTrueString);
+            int nCmpFlag = text.CompareTo(Variant.UpperTrueString);
             if (0 == nCmpFlag)
             {
                 return true;
             }
-            nCmpFlag = valueType.CompareTo(Variant.UpperFalseString);
+            nCmpFlag = text.CompareTo(Variant.UpperFalseString);
             if (0 == nCmpFlag)
             {
                 return false;
@@ -2177,7 +2177,7 @@ namespace VBARuntime.Model
                 return false;
             }
 
-            return (0.0 != (Variant.ToDouble(valueType)));
+            return (0.0 != (Variant.ToDouble(text)));
         }
 
         /// <summary>
@@ -3142,18 +3142,18 @@ namespace VBARuntime.Model
             // Only spaces directly after '(' are removed; spaces before ')' are kept.
             if (2 <= builder.Length && builder[0] == '(' && builder[builder.Length - 1] == ')')
             {
-                int nPlus = -1;
+                int firstNonSpace = -1;
                 for (int i = 1; i < builder.Length - 1; i++)
                 {
                     if (builder[i] != ' ')
                     {
-                        nPlus = i;
+                        firstNonSpace = i;
                         break;
                     }
                 }
-                if (1 < nPlus)
+                if (1 < firstNonSpace)
                 {
-                    builder.Remove(1, nPlus - 1);
+                    builder.Remove(1, firstNonSpace - 1);
                 }
             }
 
@@ -3319,9 +3319,9 @@ namespace VBARuntime.Model
         /// </summary>
         /// <param name="value">変換元の値</param>
         /// <returns></returns>
-        private long ToCurrencyValue(string valueType)
+        private long ToCurrencyValue(string text)
         {
-            if (valueType == null)
+            if (text == null)
             {
                 Variant.throwTypeMismatch();
                 return 0x00;
@@ -3329,7 +3329,7 @@ namespace VBARuntime.Model
 
             try
             {
-                return Variant.ParseStringAsCurrencyValue(valueType);
+                return Variant.ParseStringAsCurrencyValue(text);
             }
             catch (System.InvalidCastException)
             {
@@ -3460,9 +3460,9 @@ namespace VBARuntime.Model
         /// </summary>
         /// <param name="value">変換元の値</param>
         /// <returns></returns>
-        private decimal ToDecimal(string valueType)
+        private decimal ToDecimal(string text)
         {
-            if (valueType == null)
+            if (text == null)
             {
                 Variant.throwTypeMismatch();
                 return System.Decimal.Zero;
@@ -3471,7 +3471,7 @@ namespace VBARuntime.Model
             try
             {
                 // An invalid string raises type mismatch rather than producing zero.
-                return Microsoft.VisualBasic.CompilerServices.Conversions.ToDecimal(valueType);
+                return Microsoft.VisualBasic.CompilerServices.Conversions.ToDecimal(text);
             }
             catch (System.InvalidCastException)
             {
@@ -4163,8 +4163,8 @@ namespace VBARuntime.Model
                 {
                     // The check looks three characters from the end, so only a single character
                     // between the brackets is rejected. "(12)" is not matched.
-                    var rp = valueType[valueType.Length - 3];
-                    if (rp == '(' || rp == '（')
+                    var openParen = valueType[valueType.Length - 3];
+                    if (openParen == '(' || openParen == '（')
                     {
                         return false;
                     }
@@ -4224,9 +4224,9 @@ namespace VBARuntime.Model
         /// </summary>
         /// <param name="value">変換元の文字列</param>
         /// <returns></returns>
-        private System.DateTime ToDate(string valueType)
+        private System.DateTime ToDate(string text)
         {
-            if (false == Variant.IsValidDateString(valueType))
+            if (false == Variant.IsValidDateString(text))
             {
                 throwTypeMismatch();
                 return new DateTime(0);
@@ -4235,19 +4235,19 @@ namespace VBARuntime.Model
             // A leading year of "0000" or "0001" followed by a separator is replaced with 2000 or
             // 2001 before parsing. For example "0000/5/1" becomes "2000/5/1". The parsers would
             // not accept year 0, and year 1 would be read as a two-digit year.
-            bool bParamYearTooSmall = valueType.StartsWith("0000");
-            bool bParamYearAbsent = valueType.StartsWith("0001");
-            if ((bParamYearTooSmall || bParamYearAbsent) && 4 < valueType.Length)
+            bool bYear0000 = text.StartsWith("0000");
+            bool bYear0001 = text.StartsWith("0001");
+            if ((bYear0000 || bYear0001) && 4 < text.Length)
             {
-                if (valueType[4] == ' ' || valueType[4] == '/' || valueType[4] == '-' || valueType[4] == ',')
+                if (text[4] == ' ' || text[4] == '/' || text[4] == '-' || text[4] == ',')
                 {
-                    if (bParamYearTooSmall)
+                    if (bYear0000)
                     {
-                        valueType = "2000" + valueType.Substring(4);
+                        text = "2000" + text.Substring(4);
                     }
-                    else if (bParamYearAbsent)
+                    else if (bYear0001)
                     {
-                        valueType = "2001" + valueType.Substring(4);
+                        text = "2001" + text.Substring(4);
                     }
                 }
             }
@@ -4256,7 +4256,7 @@ namespace VBARuntime.Model
             {
                 // A numeric string is read as an OLE Automation serial date, so "2" gives the
                 // serial-2 date. Only an InvalidCastException falls through to text date parsing.
-                double serialval = Microsoft.VisualBasic.CompilerServices.Conversions.ToDouble(valueType);
+                double serialval = Microsoft.VisualBasic.CompilerServices.Conversions.ToDouble(text);
                 return System.DateTime.FromOADate(serialval);
             }
             catch (System.InvalidCastException)
@@ -4268,12 +4268,12 @@ namespace VBARuntime.Model
                     DateTime localResultDate;
                     // The "9.16 PM" period-delimited time form is tried before the general date
                     // parser.
-                    if (TryParseAsPeriodTimeAmPmText(valueType, out localResultDate))
+                    if (TryParseAsPeriodTimeAmPmText(text, out localResultDate))
                     {
                         return localResultDate;
                     }
 
-                    resultDate = VBARuntime.Runtime.StandardFunction.DateTime.VisualBasic_Conversions_ToDate(valueType);
+                    resultDate = VBARuntime.Runtime.StandardFunction.DateTime.VisualBasic_Conversions_ToDate(text);
                     // A result whose date part has zero ticks is a time-only value. It is returned
                     // as-is, so the two-digit-year correction below does not shift it.
                     if (resultDate.Date.Ticks == 0x0L)
@@ -4423,16 +4423,16 @@ namespace VBARuntime.Model
             hourText = null;
             minuteText = null;
             secondText = null;
-            int sSdIndex = -1;
+            int digitStartIndex = -1;
             int index = 0;
             for (int i = 0; i < valueText.Length; i++)
             {
                 var c = valueText[i];
                 if (char.IsDigit(c))
                 {
-                    if (sSdIndex < 0)
+                    if (digitStartIndex < 0)
                     {
-                        sSdIndex = i;
+                        digitStartIndex = i;
                     }
                 }
                 else
@@ -4443,9 +4443,9 @@ namespace VBARuntime.Model
                         {
                             return false;
                         }
-                        if (0 <= sSdIndex)
+                        if (0 <= digitStartIndex)
                         {
-                            var digitText = valueText.Substring(sSdIndex, i - sSdIndex);
+                            var digitText = valueText.Substring(digitStartIndex, i - digitStartIndex);
                             switch (index)
                             {
                                 case 0:
@@ -4458,7 +4458,7 @@ namespace VBARuntime.Model
                                     return false;
                             }
                         }
-                        sSdIndex = -1;
+                        digitStartIndex = -1;
                         index++;
                     }
                     else
@@ -4469,11 +4469,11 @@ namespace VBARuntime.Model
             }
             // The text must end in digits. The last run becomes the minute after one delimiter or
             // the second after two, and a text with no delimiter fails.
-            if (sSdIndex < 0)
+            if (digitStartIndex < 0)
             {
                 return false;
             }
-            var lastDigitText = valueText.Substring(sSdIndex);
+            var lastDigitText = valueText.Substring(digitStartIndex);
             switch (index)
             {
                 case 1:
@@ -4528,10 +4528,10 @@ namespace VBARuntime.Model
                     {
                         // Error values accept 0..65535. Strings and dates are first rounded
                         // through ToLong, so "7.5" gives error 8.
-                        int fvalue = this.ToLong();
-                        if (verifyErrorCode(fvalue))
+                        int errorCode = this.ToLong();
+                        if (verifyErrorCode(errorCode))
                         {
-                            return Variant.CreateError(fvalue);
+                            return Variant.CreateError(errorCode);
                         }
                         throwInvalidProcedureCallOrArgument();
                     }
@@ -4681,21 +4681,21 @@ namespace VBARuntime.Model
         /// </summary>
         public static void ReDim(Variant variant, int[] arrayLowerBounds, int[] arrayUpperBounds, int elementTypeCode)
         {
-            VariantTypeCode elementElementTypeCode = (VariantTypeCode)elementTypeCode;
+            VariantTypeCode elementVariantTypeCode = (VariantTypeCode)elementTypeCode;
             // An existing array is reshaped in place. Otherwise a fresh Variant array is built and
             // assigned through SetValue so that a ByRef target is updated.
             VariantArray array = variant.GetArray();
             if (array != null)
             {
-                array.ReDim(arrayLowerBounds, arrayUpperBounds, elementElementTypeCode);
+                array.ReDim(arrayLowerBounds, arrayUpperBounds, elementVariantTypeCode);
                 return;
             }
             // An unspecified element type means Variant elements.
-            if (elementElementTypeCode == VariantTypeCode.Empty)
+            if (elementVariantTypeCode == VariantTypeCode.Empty)
             {
-                elementElementTypeCode = VariantTypeCode.Variant;
+                elementVariantTypeCode = VariantTypeCode.Variant;
             }
-            array = new VariantArray(VBARuntime.Util.ArrayUtil.ReDim(typeof(Variant), arrayLowerBounds, arrayUpperBounds), elementElementTypeCode, 0, true);
+            array = new VariantArray(VBARuntime.Util.ArrayUtil.ReDim(typeof(Variant), arrayLowerBounds, arrayUpperBounds), elementVariantTypeCode, 0, true);
             Variant newVar = Variant.CreateArray(array);
             variant.SetValue(newVar);
         }
@@ -4704,13 +4704,13 @@ namespace VBARuntime.Model
         /// </summary>
         public static void ReDimPreserve(Variant variant, int[] arrayLowerBounds, int[] arrayUpperBounds, int elementTypeCode)
         {
-            VariantTypeCode elementElementTypeCode = (VariantTypeCode)elementTypeCode;
+            VariantTypeCode elementVariantTypeCode = (VariantTypeCode)elementTypeCode;
             VariantArray array = variant.GetArray();
             if (array != null)
             {
                 // Preserve may not change the element type. Empty means no type was given and
                 // skips the check.
-                if (elementElementTypeCode != VariantTypeCode.Empty && array.DeclaredTypeCode != elementElementTypeCode)
+                if (elementVariantTypeCode != VariantTypeCode.Empty && array.DeclaredTypeCode != elementVariantTypeCode)
                 {//元の型とRedimで指定した型が違う エラー
                     throw VBARuntime.Runtime.VBARuntimeException.CreateException(13);//不一致
                 }
