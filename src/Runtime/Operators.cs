@@ -1150,9 +1150,9 @@ namespace VBARuntime.Runtime {
 			// the new operand types.
 			if (isStringType(leftType) & isVariant) {
 				if (rightVar.IsNumericType() || rightType == VariantTypeCode.Date || isStringType(rightType) || rightType == VariantTypeCode.Null) {
-					string rightString = leftVar.ToString().ToLower();
-					if (rightString.Equals("true") || rightString.Equals("false")) {
-						leftVar = Variant.CreateBoolean(rightString.Equals("true"));
+					string leftString = leftVar.ToString().ToLower();
+					if (leftString.Equals("true") || leftString.Equals("false")) {
+						leftVar = Variant.CreateBoolean(leftString.Equals("true"));
 						leftType = leftVar.GetTypeCode();
 						if (!isVariant) {
 							returnType = VariantTypeCode.Boolean;
@@ -1266,9 +1266,9 @@ namespace VBARuntime.Runtime {
 
 			if (isStringType(leftType) & isVariant) {
 				if (rightVar.IsNumericType() || rightType == VariantTypeCode.Date || isStringType(rightType) || rightType == VariantTypeCode.Null) {
-					string rightString = leftVar.ToString().ToLower();
-					if (rightString.Equals("true") || rightString.Equals("false")) {
-						leftVar = Variant.CreateBoolean(rightString.Equals("true"));
+					string leftString = leftVar.ToString().ToLower();
+					if (leftString.Equals("true") || leftString.Equals("false")) {
+						leftVar = Variant.CreateBoolean(leftString.Equals("true"));
 						leftType = leftVar.GetTypeCode();
 						if (!isVariant) {
 							returnType = VariantTypeCode.Boolean;
@@ -2495,14 +2495,14 @@ namespace VBARuntime.Runtime {
 				case VariantTypeCode.Boolean: {
 						// True is -1 and False is 0, so ~ turns one into the other. The result is
 						// narrowed back to Boolean.
-						var _var = Variant.CreateLong(~rightVar.ToInteger());
-						_var.ChangeType(VariantTypeCode.Boolean, 0);
-						return _var;
+						var result = Variant.CreateLong(~rightVar.ToInteger());
+						result.ChangeType(VariantTypeCode.Boolean, 0);
+						return result;
 					}
 				case VariantTypeCode.Integer: {
-						var _var = Variant.CreateLong(~rightVar.ToInteger());
-						_var.ChangeType(VariantTypeCode.Integer, 0);
-						return _var;
+						var result = Variant.CreateLong(~rightVar.ToInteger());
+						result.ChangeType(VariantTypeCode.Integer, 0);
+						return result;
 					}
 				case VariantTypeCode.LongLong: {
 						return Variant.CreateLongLong(~rightVar.ToLongLong());
@@ -2557,9 +2557,9 @@ namespace VBARuntime.Runtime {
 			// then rewrites a right string in the same pass.
 			if (isStringType(leftType) & isLeftVariant) {
 				if (rightVar.IsNumericType() || rightType == VariantTypeCode.Date || isStringType(rightType) || rightType == VariantTypeCode.Null) {
-					string rightString = leftVar.ToString().ToLower();
-					if (rightString.Equals("true") || rightString.Equals("false")) {
-						leftVar = Variant.CreateBoolean(rightString.Equals("true"));
+					string leftString = leftVar.ToString().ToLower();
+					if (leftString.Equals("true") || leftString.Equals("false")) {
+						leftVar = Variant.CreateBoolean(leftString.Equals("true"));
 						leftType = leftVar.GetTypeCode();
 						if (!isVariant) {
 							returnType = VariantTypeCode.Boolean;
@@ -2568,7 +2568,7 @@ namespace VBARuntime.Runtime {
 						}
 					}
 					if (isStringType(rightType)) {
-						rightString = rightVar.ToString().ToLower();
+						string rightString = rightVar.ToString().ToLower();
 						if (rightString.Equals("true") || rightString.Equals("false")) {
 							rightVar = Variant.CreateBoolean(rightString.Equals("true"));
 							rightType = rightVar.GetTypeCode();
@@ -2739,9 +2739,9 @@ namespace VBARuntime.Runtime {
 
 			if (isStringType(leftType) & isLeftVariant) {
 				if (rightVar.IsNumericType() || rightType == VariantTypeCode.Date || isStringType(rightType) || rightType == VariantTypeCode.Null) {
-					string rightString = leftVar.ToString().ToLower();
-					if (rightString.Equals("true") || rightString.Equals("false")) {
-						leftVar = Variant.CreateBoolean(rightString.Equals("true"));
+					string leftString = leftVar.ToString().ToLower();
+					if (leftString.Equals("true") || leftString.Equals("false")) {
+						leftVar = Variant.CreateBoolean(leftString.Equals("true"));
 						leftType = leftVar.GetTypeCode();
 						if (!isVariant) {
 							returnType = VariantTypeCode.Boolean;
@@ -2750,7 +2750,7 @@ namespace VBARuntime.Runtime {
 						}
 					}
 					if (isStringType(rightType)) {
-						rightString = rightVar.ToString().ToLower();
+						string rightString = rightVar.ToString().ToLower();
 						if (rightString.Equals("true") || rightString.Equals("false")) {
 							rightVar = Variant.CreateBoolean(rightString.Equals("true"));
 							rightType = rightVar.GetTypeCode();
@@ -2896,9 +2896,9 @@ namespace VBARuntime.Runtime {
 
 			if (isStringType(leftType) & isLeftVariant) {
 				if (rightVar.IsNumericType() || rightType == VariantTypeCode.Date || isStringType(rightType) || rightType == VariantTypeCode.Null) {
-					string rightString = leftVar.ToString().ToLower();
-					if (rightString.Equals("true") || rightString.Equals("false")) {
-						leftVar = Variant.CreateBoolean(rightString.Equals("true"));
+					string leftString = leftVar.ToString().ToLower();
+					if (leftString.Equals("true") || leftString.Equals("false")) {
+						leftVar = Variant.CreateBoolean(leftString.Equals("true"));
 						leftType = leftVar.GetTypeCode();
 						if (!isVariant) {
 							returnType = VariantTypeCode.Boolean;
@@ -2907,7 +2907,7 @@ namespace VBARuntime.Runtime {
 						}
 					}
 					if (isStringType(rightType)) {
-						rightString = rightVar.ToString().ToLower();
+						string rightString = rightVar.ToString().ToLower();
 						if (rightString.Equals("true") || rightString.Equals("false")) {
 							rightVar = Variant.CreateBoolean(rightString.Equals("true"));
 							rightType = rightVar.GetTypeCode();
@@ -3053,9 +3053,9 @@ namespace VBARuntime.Runtime {
 
 			if (isStringType(leftType) & isLeftVariant) {
 				if (rightVar.IsNumericType() || rightType == VariantTypeCode.Date || isStringType(rightType) || rightType == VariantTypeCode.Null) {
-					string rightString = leftVar.ToString().ToLower();
-					if (rightString.Equals("true") || rightString.Equals("false")) {
-						leftVar = Variant.CreateBoolean(rightString.Equals("true"));
+					string leftString = leftVar.ToString().ToLower();
+					if (leftString.Equals("true") || leftString.Equals("false")) {
+						leftVar = Variant.CreateBoolean(leftString.Equals("true"));
 						leftType = leftVar.GetTypeCode();
 						if (!isVariant) {
 							returnType = VariantTypeCode.Boolean;
@@ -3064,7 +3064,7 @@ namespace VBARuntime.Runtime {
 						}
 					}
 					if (isStringType(rightType)) {
-						rightString = rightVar.ToString().ToLower();
+						string rightString = rightVar.ToString().ToLower();
 						if (rightString.Equals("true") || rightString.Equals("false")) {
 							rightVar = Variant.CreateBoolean(rightString.Equals("true"));
 							rightType = rightVar.GetTypeCode();
