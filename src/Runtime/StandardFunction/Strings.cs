@@ -87,15 +87,15 @@ namespace VBARuntime.Runtime.StandardFunction
     internal static Microsoft.VisualBasic.TriState ToTriState(int value)
     {
       // Maps -1, 0 and -2 to True, False and UseDefault. Any other value fails with error 5.
-      if (-1 == value)
+      if ((int)VbTriState.vbTrue == value)
       {
         return Microsoft.VisualBasic.TriState.True;
       }
-      else if (0 == value)
+      else if ((int)VbTriState.vbFalse == value)
       {
         return Microsoft.VisualBasic.TriState.False;
       }
-      else if (-2 == value)
+      else if ((int)VbTriState.vbUseDefault == value)
       {
         return Microsoft.VisualBasic.TriState.UseDefault;
       }
@@ -113,11 +113,11 @@ namespace VBARuntime.Runtime.StandardFunction
     internal static Microsoft.VisualBasic.CompareMethod ToCompMethod(int value)
     {
       // 0 means binary comparison and 1 means text comparison. Any other value fails with error 5.
-      if (0 == value)
+      if ((int)VbCompareMethod.vbBinaryCompare == value)
       {
         return Microsoft.VisualBasic.CompareMethod.Binary;
       }
-      else if (1 == value)
+      else if ((int)VbCompareMethod.vbTextCompare == value)
       {
         return Microsoft.VisualBasic.CompareMethod.Text;
       }
@@ -136,23 +136,23 @@ namespace VBARuntime.Runtime.StandardFunction
     {
       // 0 to 4 map in order to General, LongDate, ShortDate, LongTime and ShortTime. Any other
       // value fails with error 5.
-      if (0 == value)
+      if ((int)VbDateTimeFormat.vbGeneralDate == value)
       {
         return Microsoft.VisualBasic.DateFormat.GeneralDate;
       }
-      else if (1 == value)
+      else if ((int)VbDateTimeFormat.vbLongDate == value)
       {
         return Microsoft.VisualBasic.DateFormat.LongDate;
       }
-      else if (2 == value)
+      else if ((int)VbDateTimeFormat.vbShortDate == value)
       {
         return Microsoft.VisualBasic.DateFormat.ShortDate;
       }
-      else if (3 == value)
+      else if ((int)VbDateTimeFormat.vbLongTime == value)
       {
         return Microsoft.VisualBasic.DateFormat.LongTime;
       }
-      else if (4 == value)
+      else if ((int)VbDateTimeFormat.vbShortTime == value)
       {
         return Microsoft.VisualBasic.DateFormat.ShortTime;
       }
@@ -398,7 +398,7 @@ namespace VBARuntime.Runtime.StandardFunction
           // 実行者のシステムの言語（日本語や英語）を文字列変換するときに使う
           int locale = System.Threading.Thread.CurrentThread.CurrentCulture.LCID;
           // 検索キーワードを変換
-          string vbargMatch = Microsoft.VisualBasic.Strings.StrConv(Match, vbStrConCmpOption, locale);
+          string matchConv = Microsoft.VisualBasic.Strings.StrConv(Match, vbStrConCmpOption, locale);
 
           // 第1パラメータの文字列成分を全て変換
           string[] cmpFrom = ToStringArray(SourceArray);
@@ -409,7 +409,7 @@ namespace VBARuntime.Runtime.StandardFunction
           }
 
           // 文字列配列を比較
-          string[] filterResults = Microsoft.VisualBasic.Strings.Filter(cmpFromConv, vbargMatch, Include, method);
+          string[] filterResults = Microsoft.VisualBasic.Strings.Filter(cmpFromConv, matchConv, Include, method);
 
           string[] filterResultsConv = new string[filterResults.Length];
           int lastIdx = 0;
@@ -799,7 +799,7 @@ namespace VBARuntime.Runtime.StandardFunction
 
         int start;
         Variant baseVariant;
-        Variant findStr;
+        Variant findVariant;
         // When arg3 is given, arg1 is the start position and arg2/arg3 are the strings. Otherwise
         // arg1 and arg2 are the strings and start is 1.
         if (false == arg3.IsMissingType())
@@ -814,7 +814,7 @@ namespace VBARuntime.Runtime.StandardFunction
 
           start = arg1.ToLong();
           baseVariant = arg2;
-          findStr = arg3;
+          findVariant = arg3;
         }
         else
         {
@@ -829,13 +829,13 @@ namespace VBARuntime.Runtime.StandardFunction
           start = 1;
           // 第1引数は検査文字列である
           baseVariant = arg1;
-          findStr = arg2;
+          findVariant = arg2;
         }
 
         string baseStr = ToOmissionString(baseVariant);
-        string findStr2 = ToOmissionString(findStr);
+        string findStr = ToOmissionString(findVariant);
 
-        return Variant.CreateLong(Microsoft.VisualBasic.Strings.InStr(start, baseStr, findStr2, ToCompMethod(compare)));
+        return Variant.CreateLong(Microsoft.VisualBasic.Strings.InStr(start, baseStr, findStr, ToCompMethod(compare)));
       }
       catch (Exception ex)
       {
@@ -2055,7 +2055,7 @@ namespace VBARuntime.Runtime.StandardFunction
 
         // Conversion 64 decodes bytes as SJIS into a string. Conversion 128 encodes to SJIS bytes.
         // Both bypass the library StrConv.
-        if (64 == Conversion)
+        if ((int)VbStrConv.vbUnicode == Conversion)
         {
           // バイト値を含む配列（例：ファイルを配列に読み込んだ結果の配列）等が来る可能性あり。
           byte[] byteBuffer;
@@ -2072,7 +2072,7 @@ namespace VBARuntime.Runtime.StandardFunction
           return Variant.CreateString(System.Text.Encoding.GetEncoding(Strings.CP_SJIS)
             .GetString(byteBuffer));
         }
-        else if (128 == Conversion)
+        else if ((int)VbStrConv.vbFromUnicode == Conversion)
         {
           // バイト文字列をSJISのバイト文字列に変換
           if (Str.GetTypeCode() == VariantTypeCode.ByteString)
