@@ -18,8 +18,8 @@ namespace VBARuntime.Model
     {
         bool resolveTypeInfo = false;
         ICustomITypeInfo customTypeInfo = null;
-        Dictionary<int, CustomFuncDesc> dispNameMap = null;
-        Dictionary<string, CustomFuncDesc> dispNameMap2 = null;
+        Dictionary<int, CustomFuncDesc> funcDescById = null;
+        Dictionary<string, CustomFuncDesc> funcDescByName = null;
 
         bool createdDelegateList = false;
         Delegate[] delegateArray = null;
@@ -102,7 +102,7 @@ namespace VBARuntime.Model
         {
             CustomFuncDesc funcDesc = null;
 
-            if (this.dispNameMap != null && this.dispNameMap.TryGetValue(memId, out funcDesc))
+            if (this.funcDescById != null && this.funcDescById.TryGetValue(memId, out funcDesc))
             {
                 return funcDesc;
             }
@@ -135,11 +135,11 @@ namespace VBARuntime.Model
 
                     // The result is cached under both the member id and the lower-case bare name.
                     // Dictionary.Add throws if either key is already present.
-                    this.dispNameMap = (this.dispNameMap ?? new Dictionary<int, CustomFuncDesc>());
-                    this.dispNameMap.Add(memId, funcDesc);
+                    this.funcDescById = (this.funcDescById ?? new Dictionary<int, CustomFuncDesc>());
+                    this.funcDescById.Add(memId, funcDesc);
 
-                    this.dispNameMap2 = (this.dispNameMap2 ?? new Dictionary<string, CustomFuncDesc>());
-                    this.dispNameMap2.Add(funcName, funcDesc);
+                    this.funcDescByName = (this.funcDescByName ?? new Dictionary<string, CustomFuncDesc>());
+                    this.funcDescByName.Add(funcName, funcDesc);
                 }
                 else
                 {
@@ -159,7 +159,7 @@ namespace VBARuntime.Model
 
             // The name lookup is case-insensitive because names are stored and searched in lower
             // case.
-            if (this.dispNameMap2 != null && dispNameMap2.TryGetValue(memberLowerName, out funcDesc))
+            if (this.funcDescByName != null && funcDescByName.TryGetValue(memberLowerName, out funcDesc))
             {
                 return funcDesc;
             }
@@ -187,11 +187,11 @@ namespace VBARuntime.Model
                             funcDesc.ParameterNames = lateInvokeFuncDesc.ParameterNames;
                         }
                     }
-                    this.dispNameMap = (this.dispNameMap ?? new Dictionary<int, CustomFuncDesc>());
-                    this.dispNameMap2 = (this.dispNameMap2 ?? new Dictionary<string, CustomFuncDesc>());
+                    this.funcDescById = (this.funcDescById ?? new Dictionary<int, CustomFuncDesc>());
+                    this.funcDescByName = (this.funcDescByName ?? new Dictionary<string, CustomFuncDesc>());
 
-                    this.dispNameMap.Add(funcDesc.FuncId, funcDesc);
-                    this.dispNameMap2.Add(memberLowerName, funcDesc);
+                    this.funcDescById.Add(funcDesc.FuncId, funcDesc);
+                    this.funcDescByName.Add(memberLowerName, funcDesc);
                 }
                 else
                 {
@@ -200,8 +200,8 @@ namespace VBARuntime.Model
             }
             else if (rmb.GetLateInvokeInfo(out funcDesc, VBAName))
             {
-                this.dispNameMap = (this.dispNameMap ?? new Dictionary<int, CustomFuncDesc>());
-                this.dispNameMap2 = (this.dispNameMap2 ?? new Dictionary<string, CustomFuncDesc>());
+                this.funcDescById = (this.funcDescById ?? new Dictionary<int, CustomFuncDesc>());
+                this.funcDescByName = (this.funcDescByName ?? new Dictionary<string, CustomFuncDesc>());
 
                 for (int i = 1; i < int.MaxValue; i++)
                 {
@@ -218,8 +218,8 @@ namespace VBARuntime.Model
                     }
                 }
 
-                this.dispNameMap.Add(funcDesc.FuncId, funcDesc);
-                this.dispNameMap2.Add(memberLowerName, funcDesc);
+                this.funcDescById.Add(funcDesc.FuncId, funcDesc);
+                this.funcDescByName.Add(memberLowerName, funcDesc);
             }
 
             return funcDesc;
@@ -345,8 +345,8 @@ namespace VBARuntime.Model
                     {
                         if (0 < dgFuncDescArray.Length)
                         {
-                            List<Delegate> set_dg = new List<Delegate>(dgFuncDescArray.Length);
-                            List<IntPtr> set_ptr = new List<IntPtr>(dgFuncDescArray.Length);
+                            List<Delegate> delegates = new List<Delegate>(dgFuncDescArray.Length);
+                            List<IntPtr> pointers = new List<IntPtr>(dgFuncDescArray.Length);
 
                             Delegate dgTmp = null;
                             for (int i = 0; i < dgFuncDescArray.Length; i++)
@@ -358,7 +358,7 @@ namespace VBARuntime.Model
                                 // whole build.
                                 if (fd.IsIDispatchFunc)
                                 {
-                                    if (0 < set_dg.Count)
+                                    if (0 < delegates.Count)
                                     {
                                         return null;
                                     }
@@ -395,8 +395,8 @@ namespace VBARuntime.Model
                                     // The delegates are kept in delegateArray next to their
                                     // pointers so they are not collected while native code still
                                     // holds those pointers.
-                                    set_dg.Add(dgTmp);
-                                    set_ptr.Add(Marshal.GetFunctionPointerForDelegate(dgTmp));
+                                    delegates.Add(dgTmp);
+                                    pointers.Add(Marshal.GetFunctionPointerForDelegate(dgTmp));
                                 }
                                 catch
                                 {
@@ -404,8 +404,8 @@ namespace VBARuntime.Model
                                 }
                             }
 
-                            this.delegateArray = set_dg.ToArray();
-                            this.delegatePointerArray = set_ptr.ToArray();
+                            this.delegateArray = delegates.ToArray();
+                            this.delegatePointerArray = pointers.ToArray();
                         }
                     }
                 }
