@@ -31,9 +31,9 @@ namespace VBARuntime.Model
         private System.Collections.Generic.Dictionary<string, int> memberNames = null;
 
         [System.Diagnostics.DebuggerBrowsable(System.Diagnostics.DebuggerBrowsableState.Never)]
-        private System.Collections.Generic.Dictionary<string, VBARuntime.Util.CustomFuncDesc> funcDescMap1 = null;
+        private System.Collections.Generic.Dictionary<string, VBARuntime.Util.CustomFuncDesc> funcDescByName = null;
         [System.Diagnostics.DebuggerBrowsable(System.Diagnostics.DebuggerBrowsableState.Never)]
-        private System.Collections.Generic.Dictionary<int, VBARuntime.Util.CustomFuncDesc> funcDescMap2 = null;
+        private System.Collections.Generic.Dictionary<int, VBARuntime.Util.CustomFuncDesc> funcDescById = null;
 
         /// <summary>
         /// エラーの説明を取得/設定します。
@@ -104,8 +104,8 @@ namespace VBARuntime.Model
         {
             // Clear takes no arguments; any supplied parameter makes Ensure throw with the
             // returned error number.
-            int paramNum = RuntimeUtil.EnsureParameterCount(0, 0, paramValues, paramNames);
-            VBARuntimeException.Ensure(false, paramNum);
+            int errorNumber = RuntimeUtil.EnsureParameterCount(0, 0, paramValues, paramNames);
+            VBARuntimeException.Ensure(false, errorNumber);
 
             ClearInner();
         }
@@ -147,8 +147,8 @@ namespace VBARuntime.Model
         /// <param name="paramNames">パラメータ名</param>
         public void Raise(Variant[] paramValues, string[] paramNames)
         {
-            int paramNum = RuntimeUtil.EnsureParameterCount(1, 5, paramValues, paramNames);
-            VBARuntimeException.Ensure(false, paramNum);
+            int errorNumber = RuntimeUtil.EnsureParameterCount(1, 5, paramValues, paramNames);
+            VBARuntimeException.Ensure(false, errorNumber);
 
             // Every Raise starts from cleared properties, so values from an earlier error never
             // leak into arguments left out.
@@ -163,7 +163,7 @@ namespace VBARuntime.Model
                     propId = RaiseParamIndexToPropertyId(i);
                     // Positional arguments map by index: 0 Number, 1 Source, 2 Description, 3
                     // HelpFile, 4 HelpContext.
-                    hasDescription = ((PROPID_DESCRIPTION == (int)propId && !paramValues[i].IsMissingType()) ? true : hasDescription);
+                    hasDescription = ((PROPID_DESCRIPTION == propId && !paramValues[i].IsMissingType()) ? true : hasDescription);
                     SetProperty(propId, paramValues[i]);
                 }
             }
@@ -235,7 +235,7 @@ namespace VBARuntime.Model
         /// <returns>メンバー名。該当するメンバーが無い場合は null</returns>
         private string GetMemberName(int memberId)
         {
-            switch ((int)memberId)
+            switch (memberId)
             {
                 case PROPID_NUMBER:        return "Number";
                 case PROPID_SOURCE:        return "Source";
@@ -308,7 +308,7 @@ namespace VBARuntime.Model
                 // empty.
                 newVal = Variant.CreateEmpty();
             }
-            switch ((int)propId)
+            switch (propId)
             {
                 case PROPID_NUMBER:        Number = newVal.ToLong(); break;
                 case PROPID_SOURCE:        Source = newVal.ToString(); break;
@@ -325,7 +325,7 @@ namespace VBARuntime.Model
         /// </summary>
         private Variant GetProperty(int propId)
         {
-            switch ((int)propId)
+            switch (propId)
             {
                 case PROPID_NUMBER:        return Variant.CreateLong(Number);
                 case PROPID_SOURCE:        return Variant.CreateString(Source);
@@ -351,28 +351,28 @@ namespace VBARuntime.Model
         /// </summary>
         private void InitialiseFuncDesc()
         {
-            if (null != funcDescMap1)
+            if (null != funcDescByName)
             {
                 return;
             }
 
-            funcDescMap1 = new Dictionary<string, CustomFuncDesc>(9, System.StringComparer.OrdinalIgnoreCase);
-            funcDescMap2 = new Dictionary<int, CustomFuncDesc>();
+            funcDescByName = new Dictionary<string, CustomFuncDesc>(9, System.StringComparer.OrdinalIgnoreCase);
+            funcDescById = new Dictionary<int, CustomFuncDesc>();
 
-            AddPropertyFuncDesc(PROPID_NUMBER, funcDescMap1, funcDescMap2);
-            AddPropertyFuncDesc(PROPID_SOURCE, funcDescMap1, funcDescMap2);
-            AddPropertyFuncDesc(PROPID_DESCRIPTION, funcDescMap1, funcDescMap2);
-            AddPropertyFuncDesc(PROPID_HELPFILE, funcDescMap1, funcDescMap2);
-            AddPropertyFuncDesc(PROPID_HELPCONTEXT, funcDescMap1, funcDescMap2);
-            AddPropertyFuncDesc(PROPID_LASTDLLERROR, funcDescMap1, funcDescMap2);
+            AddPropertyFuncDesc(PROPID_NUMBER, funcDescByName, funcDescById);
+            AddPropertyFuncDesc(PROPID_SOURCE, funcDescByName, funcDescById);
+            AddPropertyFuncDesc(PROPID_DESCRIPTION, funcDescByName, funcDescById);
+            AddPropertyFuncDesc(PROPID_HELPFILE, funcDescByName, funcDescById);
+            AddPropertyFuncDesc(PROPID_HELPCONTEXT, funcDescByName, funcDescById);
+            AddPropertyFuncDesc(PROPID_LASTDLLERROR, funcDescByName, funcDescById);
 
-            AddPropertyFuncDesc(MEMID_CLEAR, funcDescMap1, funcDescMap2);
+            AddPropertyFuncDesc(MEMID_CLEAR, funcDescByName, funcDescById);
             // Clear is added as a method, not a field, so late-bound callers invoke it rather than
             // read it.
-            funcDescMap2[MEMID_CLEAR].IsField = false;
+            funcDescById[MEMID_CLEAR].IsField = false;
 
-            AddPropertyFuncDesc(MEMID_RAISE, funcDescMap1, funcDescMap2);
-            CustomFuncDesc funcDesc = funcDescMap2[MEMID_RAISE];
+            AddPropertyFuncDesc(MEMID_RAISE, funcDescByName, funcDescById);
+            CustomFuncDesc funcDesc = funcDescById[MEMID_RAISE];
             funcDesc.IsField = false;
             // The parameter names give Raise its named-argument order, the same order
             // RaiseParamIndexToPropertyId uses.
@@ -388,9 +388,9 @@ namespace VBARuntime.Model
         /// 引数で指定された情報からCustomFuncDescを作成して、引数で指定されたプロパティ情報へ追加するメソッド
         /// </summary>
         /// <param name="propId">Err. オブジェクトの概念上の変数名を表すID。</param>
-        /// <param name="map1">カスタムファンクションの名前からCustomFuncDescを引くハッシュマップ</param>
-        /// <param name="map2">カスタムファンクションのIDからCustomFuncDescを引くハッシュマップ</param>
-        private void AddPropertyFuncDesc(int propId, Dictionary<string, CustomFuncDesc> map1, System.Collections.Generic.Dictionary<int, VBARuntime.Util.CustomFuncDesc> map2)
+        /// <param name="byName">カスタムファンクションの名前からCustomFuncDescを引くハッシュマップ</param>
+        /// <param name="byId">カスタムファンクションのIDからCustomFuncDescを引くハッシュマップ</param>
+        private void AddPropertyFuncDesc(int propId, Dictionary<string, CustomFuncDesc> byName, System.Collections.Generic.Dictionary<int, VBARuntime.Util.CustomFuncDesc> byId)
         {
             CustomFuncDesc funcDesc = new CustomFuncDesc();
             funcDesc.Initialize();
@@ -398,8 +398,8 @@ namespace VBARuntime.Model
             funcDesc.InternalFuncName = funcDesc.FuncName;
             funcDesc.FuncId = propId;
             funcDesc.IsField = true;
-            map1.Add(funcDesc.FuncName, funcDesc);
-            map2.Add(funcDesc.FuncId, funcDesc);
+            byName.Add(funcDesc.FuncName, funcDesc);
+            byId.Add(funcDesc.FuncId, funcDesc);
         }
 
         ///<summary>
@@ -411,7 +411,7 @@ namespace VBARuntime.Model
             InitialiseFuncDesc();
 
             CustomFuncDesc funcDesc = null;
-            if (funcDescMap1.TryGetValue(memberName, out funcDesc))
+            if (funcDescByName.TryGetValue(memberName, out funcDesc))
             {
                 return funcDesc;
             }
@@ -428,7 +428,7 @@ namespace VBARuntime.Model
             InitialiseFuncDesc();
 
             CustomFuncDesc funcDesc = null;
-            if (funcDescMap2.TryGetValue(memberId, out funcDesc))
+            if (funcDescById.TryGetValue(memberId, out funcDesc))
             {
                 return funcDesc;
             }
@@ -446,8 +446,8 @@ namespace VBARuntime.Model
             // assign.
             VBARuntimeException.Ensure(!RuntimeUtil.IsDefaultMember(memberName), 451);
 
-            int paramNum = RuntimeUtil.EnsureParameterCount(1, 1, paramValues, paramNames);
-            VBARuntimeException.Ensure(null == paramNames, paramNum);
+            int errorNumber = RuntimeUtil.EnsureParameterCount(1, 1, paramValues, paramNames);
+            VBARuntimeException.Ensure(null == paramNames, errorNumber);
 
             int propId = 0;
             // Unknown names and LastDllError are refused with error 438, so LastDllError is
@@ -495,10 +495,10 @@ namespace VBARuntime.Model
             }
 
             // gets the property
-            int paramNum = RuntimeUtil.EnsureParameterCount(0, 0, paramValues, paramNames);
+            int errorNumber = RuntimeUtil.EnsureParameterCount(0, 0, paramValues, paramNames);
             // Property reads take no arguments; any supplied one throws with the returned error
             // number.
-            VBARuntimeException.Ensure(false, paramNum);
+            VBARuntimeException.Ensure(false, errorNumber);
 
             int propId = 0;
             VBARuntimeException.Ensure((null != memberName) && GetPropId(memberName, out propId), 438);
