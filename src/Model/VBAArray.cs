@@ -5,7 +5,7 @@ namespace VBARuntime.Model
     using VBARuntime.Util;
 
     /// <summary>
-    /// Wraps a macro array. Rank-1 zero-based object arrays are accessed directly through arrayOrg.
+    /// Wraps a macro array. Rank-1 zero-based object arrays are accessed directly through rank1Array.
     /// Two-dimensional arrays are allocated in blocks of 32 and grown on demand up to their
     /// declared size, which rank2SizeData holds.
     /// </summary>
@@ -13,7 +13,7 @@ namespace VBARuntime.Model
     {
         const int RANK2_LENGTH_UNIT = 32;
 
-        object[] arrayOrg = null;
+        object[] rank1Array = null;
         Array array_inner_data;
         internal ArraySizeData rank2SizeData = null;
 
@@ -50,11 +50,11 @@ namespace VBARuntime.Model
                     (this.array_inner_data.Rank == 1) &&
                     (this.array_inner_data.GetLowerBound(0) == 0))
                 {
-                    this.arrayOrg = this.array_inner_data as object[];
+                    this.rank1Array = this.array_inner_data as object[];
                     return;
                 }
 
-                this.arrayOrg = null;
+                this.rank1Array = null;
             }
             get
             {
@@ -80,7 +80,7 @@ namespace VBARuntime.Model
 
         internal object[] GetRank1Array()
         {
-            return this.arrayOrg;
+            return this.rank1Array;
         }
 
         private bool isRank2Array()
@@ -92,9 +92,9 @@ namespace VBARuntime.Model
         {
             get
             {
-                VBARuntimeException.EnsureNotNull(this.array_inner_data, 9); // インデックスが有効範囲にありません。
+                VBARuntimeException.EnsureNotNull(this.array_inner_data, VBARtError.SubscriptOutOfRange); // インデックスが有効範囲にありません。
 
-                if (this.arrayOrg != null)
+                if (this.rank1Array != null)
                 {
                     return 1;
                 }
@@ -107,11 +107,11 @@ namespace VBARuntime.Model
         {
             get
             {
-                VBARuntimeException.EnsureNotNull(this.array, 9); // インデックスが有効範囲にありません。
+                VBARuntimeException.EnsureNotNull(this.array, VBARtError.SubscriptOutOfRange); // インデックスが有効範囲にありません。
 
-                if (this.arrayOrg != null)
+                if (this.rank1Array != null)
                 {
-                    return this.arrayOrg.Length;
+                    return this.rank1Array.Length;
                 }
 
                 if (this.rank2SizeData != null)
@@ -125,14 +125,14 @@ namespace VBARuntime.Model
 
         public int GetLowerBound(int dimension)
         {
-            if ((dimension == 0) && (this.arrayOrg != null))
+            if ((dimension == 0) && (this.rank1Array != null))
             {
                 return 0;
             }
 
             if (this.array == null)
             {
-                throw VBARuntimeException.CreateException(9); // インデックスが有効範囲にありません。
+                throw VBARuntimeException.CreateException(VBARtError.SubscriptOutOfRange); // インデックスが有効範囲にありません。
             }
 
             // An empty array reports a lower bound of 0 and an upper bound of -1, whatever
@@ -144,7 +144,7 @@ namespace VBARuntime.Model
 
             if ((dimension < 0) || (this.array.Rank <= dimension))
             {
-                throw VBARuntimeException.CreateException(9); // インデックスが有効範囲にありません。
+                throw VBARuntimeException.CreateException(VBARtError.SubscriptOutOfRange); // インデックスが有効範囲にありません。
             }
 
             // Two-dimensional arrays report their declared bounds, not the smaller size actually
@@ -159,14 +159,14 @@ namespace VBARuntime.Model
 
         public int GetUpperBound(int dimension)
         {
-            if ((dimension == 0) && (this.arrayOrg != null))
+            if ((dimension == 0) && (this.rank1Array != null))
             {
-                return (this.arrayOrg.Length - 1);
+                return (this.rank1Array.Length - 1);
             }
 
             if (this.array == null)
             {
-                throw VBARuntimeException.CreateException(9); // インデックスが有効範囲にありません。
+                throw VBARuntimeException.CreateException(VBARtError.SubscriptOutOfRange); // インデックスが有効範囲にありません。
             }
 
             if (this.array.Length == 0)
@@ -176,7 +176,7 @@ namespace VBARuntime.Model
 
             if ((dimension < 0) || (this.array.Rank <= dimension))
             {
-                throw VBARuntimeException.CreateException(9); // インデックスが有効範囲にありません。
+                throw VBARuntimeException.CreateException(VBARtError.SubscriptOutOfRange); // インデックスが有効範囲にありません。
             }
 
             if (this.rank2SizeData != null)
@@ -193,9 +193,9 @@ namespace VBARuntime.Model
         public object GetElement(int[] indices, Type elementRuntimeType)
         {
             object ret;
-            if ((indices != null) && (this.arrayOrg != null) && (indices.Length == 1))
+            if ((indices != null) && (this.rank1Array != null) && (indices.Length == 1))
             {
-                ret = this.arrayOrg[indices[0]];
+                ret = this.rank1Array[indices[0]];
             }
             else if (rank2SizeData != null)
             {
@@ -214,9 +214,9 @@ namespace VBARuntime.Model
 
         public void SetElement(int[] indices, Type elementRuntimeType, object element, bool convertFromSafeArray = false)
         {
-            if ((indices != null) && (this.arrayOrg != null) && (indices.Length == 1))
+            if ((indices != null) && (this.rank1Array != null) && (indices.Length == 1))
             {
-                this.arrayOrg[indices[0]] = element;
+                this.rank1Array[indices[0]] = element;
                 return;
             }
 
@@ -258,9 +258,9 @@ namespace VBARuntime.Model
 
         public void SetElement(int index, object element)
         {
-            if (this.arrayOrg != null)
+            if (this.rank1Array != null)
             {
-                this.arrayOrg[index] = element;
+                this.rank1Array[index] = element;
                 return;
             }
 
