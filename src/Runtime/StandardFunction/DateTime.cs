@@ -15,7 +15,7 @@ namespace VBARuntime.Runtime.StandardFunction
         /// <summary>
         /// 和暦の解析を開始する位置
         /// </summary>
-        private const int YearOfNeedConvertToNewEra = 0;
+        private const int EraParseStartIndex = 0;
     
         /// <summary>
         /// 平成31年(2019)以降を有効化している場合、true
@@ -348,7 +348,7 @@ namespace VBARuntime.Runtime.StandardFunction
                             if ('0' <= ch && ch <= '9')
                             {
                                 JapaneseEraYear *= 10;
-                                JapaneseEraYear += (int)(ch - '0');
+                                JapaneseEraYear += ch - '0';
                             }
                             else
                             {
@@ -382,7 +382,7 @@ namespace VBARuntime.Runtime.StandardFunction
                 // This returns nothing unless both an era name and a positive year were parsed.
                 if (!HasJapaneseEra) return;
 
-                System.DateTime dtNow = dt.Date;
+                System.DateTime dateOnly = dt.Date;
                 List<JapaneseEraInfo> eraInfos = DateTime.GetJapaneseEraInfos();
                 int eraInfoCount = eraInfos.Count;
 
@@ -393,10 +393,10 @@ namespace VBARuntime.Runtime.StandardFunction
                     var eraInfo = eraInfos[i];
 
                     // 該当する和暦の開始日以降の場合
-                    if (dtNow >= eraInfo.StartDate)
+                    if (dateOnly >= eraInfo.StartDate)
                     {
                         // 該当する和暦の終了日以下の場合
-                        if (dtNow <= eraInfo.EndDate || eraInfo.IsNeedAfterEra == false)
+                        if (dateOnly <= eraInfo.EndDate || eraInfo.IsNeedAfterEra == false)
                         {
                             result.Append(eraInfo.GetEraName(JapaneseEraName));
                             if (SpaceString != null) result.Append(SpaceString.ToString());
@@ -534,7 +534,7 @@ namespace VBARuntime.Runtime.StandardFunction
             if (dateString == null) return dateString;
             try
             {
-                var parser = new JapaneseEraParser(dateString, YearOfNeedConvertToNewEra, true);
+                var parser = new JapaneseEraParser(dateString, EraParseStartIndex, true);
 
                 if (parser.HasJapaneseEra)
                 {
@@ -565,7 +565,7 @@ namespace VBARuntime.Runtime.StandardFunction
             if (dateString == null || dt.Year < 0) return dateString;
             try
             {
-                var parser = new JapaneseEraParser(dateString, YearOfNeedConvertToNewEra, bAllowOtherChar);
+                var parser = new JapaneseEraParser(dateString, EraParseStartIndex, bAllowOtherChar);
 
                 if (parser.HasJapaneseEra)
                 {
@@ -1869,7 +1869,7 @@ namespace VBARuntime.Runtime.StandardFunction
         public static void Now(Variant obj)
         {
             // Now cannot be assigned, so any assignment always raises error 424.
-            VBARuntimeException.ThrowException(424); // Object required
+            VBARuntimeException.ThrowException(VBARtError.ObjectRequired); // Object required
         }
 
         /// <summary>
@@ -1983,15 +1983,15 @@ namespace VBARuntime.Runtime.StandardFunction
             public void AppendEra(StringBuilder result, ref System.DateTime dt)
             {
                 if (!IsJapaneseEra) return;
-                System.DateTime dtNow = dt.Date;
+                System.DateTime dateOnly = dt.Date;
                 var eraInfos = DateTime.GetJapaneseEraInfos();
                 int eraInfoCount = eraInfos.Count;
                 for (int i = 1; i < eraInfoCount; i++)
                 {
                     var eraInfo = eraInfos[i];
-                    if (dtNow >= eraInfo.StartDate)
+                    if (dateOnly >= eraInfo.StartDate)
                     {
-                        if (dtNow <= eraInfo.EndDate || eraInfo.IsNeedAfterEra == false)
+                        if (dateOnly <= eraInfo.EndDate || eraInfo.IsNeedAfterEra == false)
                         {
                             int n;
                             // Each three g's add the long era name. A remainder of two adds the
