@@ -327,7 +327,7 @@ namespace VBARuntime.Runtime
                 MacroErrInfoUtil.TryLog(new MacroErrInfoUtil.LogProc(() =>
                 {
                     String startLog = ForLogger.ToLogStartString(dllName, methodName, returnType, runtimeTypes);
-                    pid = MacroErrInfoUtil.ProcStart(7, startLog);
+                    pid = MacroErrInfoUtil.ProcStart((int)MacroErrInfoUtil.ProcID.MACRO_FUNCTION_CALL, startLog);
                 }));
 
                 object returnValue = null;
@@ -385,7 +385,7 @@ namespace VBARuntime.Runtime
                 if (ulong.MaxValue != pid)
                 {
                     String endLog = ForLogger.ToLogEndString(dllName, methodName, returnType, result, module.GetErrObject().LastDllError);
-                    MacroErrInfoUtil.ProcEnd(7, pid, endLog);
+                    MacroErrInfoUtil.ProcEnd((int)MacroErrInfoUtil.ProcID.MACRO_FUNCTION_CALL, pid, endLog);
                 }
                 return result;
             }
@@ -1017,7 +1017,7 @@ namespace VBARuntime.Runtime
                 // コレクションドクラスをByRefで渡す場合, Default値に置換しないとダメ
                 var.ChangeComDefaultPropertyValue();
 
-                XType[] argArray = ((XType[])obj);
+                XType[] argArray = (XType[])obj;
                 if (!var.IsArrayType())
                 {
                     // A scalar ByRef argument was passed as a one-element array, so its new value
@@ -1265,7 +1265,7 @@ namespace VBARuntime.Runtime
                 int mod = index;
                 for (int i = rank - 1; 0 <= i; i--)
                 {
-                    indices[i] = min[i] + (int)(mod / subTotal[i]);
+                    indices[i] = min[i] + mod / subTotal[i];
                     mod = mod % subTotal[i];
                 }
                 return indices;
@@ -1887,10 +1887,10 @@ namespace VBARuntime.Runtime
             public void ObjectToVariant(Object obj, ref Variant v)
             {
                 // ユーザーフォームの場合は処理としてスルー
-                Object udt = v.GetObject();
+                Object current = v.GetObject();
                 // A target that holds a module is left unchanged. Any other target receives the
                 // returned object, wrapped and stored with reference counting.
-                if (! (udt is RuntimeModuleBase))
+                if (! (current is RuntimeModuleBase))
                 {
                     Object converted = VBAInteropUtil.CreateIVBAComObjectFunction.Invoke(obj);
                     Variant va = Variant.FromObject(converted);
@@ -2142,12 +2142,12 @@ namespace VBARuntime.Runtime
                 }
 
                 // Excel から Calc に名前を変更
-                String newObj = WindowClassNameConverter.GetCalcClassName(orgObj.ToString());
-                if (null == newObj)
+                String calcClassName = WindowClassNameConverter.GetCalcClassName(orgObj.ToString());
+                if (null == calcClassName)
                 {
                     return orgObj;
                 }
-                return new StringBuilder(newObj);
+                return new StringBuilder(calcClassName);
             }
 
             /// <summary>
@@ -2272,14 +2272,14 @@ namespace VBARuntime.Runtime
                 }
 
                 Variant fieldVar = (Variant)fieldObj;
-                Int32 convertInt = fieldVar.ToLong();
+                Int32 flags = fieldVar.ToLong();
 
                 // 新しいダイアログ形式の場合は　使用可能な中で一番古い形式に変換する
-                if (0 != (0x40 & convertInt))
+                if (0 != (0x40 & flags))
                 {
                     IsNewDialogStyle = true;
                     // フラグを落とす
-                    fields[4].SetValue(obj, Variant.CreateLong(convertInt & ~0x40));
+                    fields[4].SetValue(obj, Variant.CreateLong(flags & ~0x40));
                 }
 
                 // とりあえず普通の処理を受ける
@@ -2310,10 +2310,10 @@ namespace VBARuntime.Runtime
                         }
 
                         FieldInfo[] fields = obj.GetType().GetFields();
-                        Variant vb = (Variant)fields[4].GetValue(obj);
+                        Variant flagsVar = (Variant)fields[4].GetValue(obj);
 
-                        Variant refVb = Variant.CreateLong(0x40 | vb.ToLong());
-                        fields[4].SetValue(obj, refVb);
+                        Variant restoredFlags = Variant.CreateLong(0x40 | flagsVar.ToLong());
+                        fields[4].SetValue(obj, restoredFlags);
                     }
                     catch { }
                 } 
