@@ -53,9 +53,8 @@ namespace VBARuntime.Runtime.StandardFunction
             // Must run before GetTypeCode, since the switch dispatches on the type seen
             // afterwards.
             drive.ChangeComDefaultPropertyValue();
-            Model.VariantTypeCode t = drive.GetTypeCode();
             String ret;
-            switch (t)
+            switch (drive.GetTypeCode())
             {
                 // Only the first character of a non-empty string is used as the drive, so "Dxyz"
                 // asks for drive D.
@@ -110,11 +109,11 @@ namespace VBARuntime.Runtime.StandardFunction
                 {
                     //大文字小文字無視で比較。設定された値とCurrentDirの戻り値が等しい時は、設定された値を返す。
                     int length = 260;
-                    var retln = new System.Text.StringBuilder(length);
-                    var currln = new System.Text.StringBuilder(length);
-                    GetLongPathName(currentDirSett, retln, length);
-                    GetLongPathName(ret, currln, length);
-                    if (currln.ToString().Equals(retln.ToString()))
+                    var settingLongPath = new System.Text.StringBuilder(length);
+                    var currentLongPath = new System.Text.StringBuilder(length);
+                    GetLongPathName(currentDirSett, settingLongPath, length);
+                    GetLongPathName(ret, currentLongPath, length);
+                    if (currentLongPath.ToString().Equals(settingLongPath.ToString()))
                     {
                         ret = currentDirSett;
                     }
@@ -148,8 +147,7 @@ namespace VBARuntime.Runtime.StandardFunction
         {
             // Must run before GetTypeCode so the switch sees the converted value.
             pathName.ChangeComDefaultPropertyValue();
-            Model.VariantTypeCode t = pathName.GetTypeCode();
-            switch (t)
+            switch (pathName.GetTypeCode())
             {
                 // A String argument starts a new search. Its attributes are kept in dirAttr for
                 // later calls made without a path.
@@ -200,10 +198,10 @@ namespace VBARuntime.Runtime.StandardFunction
                         }
 
                         //  ファイルが見つかった場合
-                        if (((IntPtr)dirHandle).ToInt32() != -1)
+                        if (dirHandle.ToInt32() != -1)
                         {
                             // ディレクトリも探す場合
-                            if ((attributes & 0x10) == 0x10)
+                            if ((attributes & (int)Model.VbFileAttribute.vbDirectory) == (int)Model.VbFileAttribute.vbDirectory)
                             {
                                 return fd.fileName;
                             }
