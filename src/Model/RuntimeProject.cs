@@ -259,7 +259,7 @@ namespace VBARuntime.Model {
         /// unloaded is ignored.
         /// </summary>
         public void SetFormModule(String name, VBAObjectManager objMan, Variant obj) {
-            VBARuntimeException.Ensure(obj.IsNothingType() || obj.IsObjectType(), 424);
+            VBARuntimeException.Ensure(obj.IsNothingType() || obj.IsObjectType(), VBARtError.ObjectRequired);
 
             if (obj.IsNothingType()) {
                 if (this.unloadedFormModules.ContainsKey(name)) {
@@ -394,8 +394,8 @@ namespace VBARuntime.Model {
         /// null when no error is stored.
         /// </summary>
         public Exception GetFirstModuleCompileError(){
-            foreach (Dictionary<String, Exception> methodInfos in this.moduleCompileErrors.Values) {
-                foreach (Exception e in methodInfos.Values) {
+            foreach (Dictionary<String, Exception> methodErrors in this.moduleCompileErrors.Values) {
+                foreach (Exception e in methodErrors.Values) {
                     return e;
                 }
             }

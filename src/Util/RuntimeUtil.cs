@@ -150,7 +150,7 @@ namespace VBARuntime.Util {
             if (instance.IsVariantType() && instance.IsNothingType()) {
                 VBARuntime.Runtime.VBARuntimeException.ThrowException(91);
             }
-            VBARuntime.Runtime.VBARuntimeException.ThrowException(424);
+            VBARuntime.Runtime.VBARuntimeException.ThrowException(VBARuntime.Runtime.VBARtError.ObjectRequired);
         }
 
         /**
@@ -275,7 +275,7 @@ namespace VBARuntime.Util {
                 // For a target that is neither an array nor an object, 9 is raised when there is a
                 // single argument and 13 when there are several.
                 if (1 == arguments.Length) {
-                    throw VBARuntime.Runtime.VBARuntimeException.CreateException(9);
+                    throw VBARuntime.Runtime.VBARuntimeException.CreateException(VBARuntime.Runtime.VBARtError.SubscriptOutOfRange);
                 } else {
                     throw VBARuntime.Runtime.VBARuntimeException.CreateException(13);
                 }
@@ -300,7 +300,7 @@ namespace VBARuntime.Util {
                     if (arguments[0].IsObjectType()) {
                         throw VBARuntime.Runtime.VBARuntimeException.CreateException(438);
                     } else {
-                        throw VBARuntime.Runtime.VBARuntimeException.CreateException(424);
+                        throw VBARuntime.Runtime.VBARuntimeException.CreateException(VBARuntime.Runtime.VBARtError.ObjectRequired);
                     }
                 }
                 // COMじゃないとエラー
@@ -339,7 +339,7 @@ namespace VBARuntime.Util {
                 Microsoft.VisualBasic.CompilerServices.NewLateBinding.LateIndexSet(VBAInteropUtil.GetComObject(variant.GetObject()), tempArgs, argumentNames);
             } else {
                 if (1 == arguments.Length) {
-                    throw VBARuntime.Runtime.VBARuntimeException.CreateException(9);
+                    throw VBARuntime.Runtime.VBARuntimeException.CreateException(VBARuntime.Runtime.VBARtError.SubscriptOutOfRange);
                 } else {
                     throw VBARuntime.Runtime.VBARuntimeException.CreateException(13);
                 }
@@ -384,12 +384,12 @@ namespace VBARuntime.Util {
                     }
                 } else {
                     // COMじゃないとエラー
-                    object newInstance = VBAInteropUtil.GetComObject (variant.GetObject ());
+                    object comObj = VBAInteropUtil.GetComObject (variant.GetObject ());
                     object[] tempArgs = ArrayUtil.ToObjects (arguments);
                     for (int i = 0; i < tempArgs.Length; i++) {
                         tempArgs [i] = VBAInteropUtil.GetComObject (tempArgs [i]);
                     }
-                    object obj = Microsoft.VisualBasic.CompilerServices.NewLateBinding.LateIndexGet (newInstance, tempArgs, argumentNames);
+                    object obj = Microsoft.VisualBasic.CompilerServices.NewLateBinding.LateIndexGet (comObj, tempArgs, argumentNames);
                     if (objMng != null) {
                         obj = objMng.AddOfObject(obj);
                     }

@@ -93,8 +93,7 @@ namespace VBARuntime.Runtime.StandardFunction
 				namedArray = new string[0];
 			}
 
-			Microsoft.VisualBasic.CallType callType = (Microsoft.VisualBasic.CallType)UseCallType;
-			switch( callType ){
+			switch( (Microsoft.VisualBasic.CallType)UseCallType ){
 			case Microsoft.VisualBasic.CallType.Method:
 				// Method and Get pass no names. Let and Set pass an array of empty names, one per
 				// argument.
@@ -575,7 +574,7 @@ namespace VBARuntime.Runtime.StandardFunction
 		public static void SavePicture(Variant Picture, string filename)
 		{
 			if( Picture.IsNullType() ){
-				VBARuntimeException.ThrowException(424);
+				VBARuntimeException.ThrowException(VBARtError.ObjectRequired);
 			}
 
 			Object picObj = VBAInteropUtil.GetComObject(Picture.ToObject());
@@ -599,7 +598,7 @@ namespace VBARuntime.Runtime.StandardFunction
 			}else{
 				// A picture that cannot be unwrapped to a COM object is treated the same as Null
 				// and raises 424.
-				VBARuntimeException.ThrowException(424);
+				VBARuntimeException.ThrowException(VBARtError.ObjectRequired);
 			}
 		}
 
