@@ -1630,7 +1630,7 @@ namespace VBARuntime.Model
                 VBARuntimeException.Ensure(paramValues.Length == paramNames.Length, 450);
 
                 string name = null;
-                int paramValueId = 0;
+                int formalIndex = 0;
                 bool isNamedArg = false;
                 for (int i = 0; i < paramNames.Length; i++)
                 {
@@ -1655,11 +1655,11 @@ namespace VBARuntime.Model
                     {
                         // An unknown argument name raises error 448. A name that maps to a slot
                         // already filled raises error 450.
-                        VBARuntimeException.Ensure(method.GetParameterIndex(name, out paramValueId), 448);
+                        VBARuntimeException.Ensure(method.GetParameterIndex(name, out formalIndex), 448);
                         isNamedArg = true;
 
-                        VBARuntimeException.Ensure(-1 == paramValueIdArray[paramValueId], 450); // 仮引数が重複している。
-                        paramValueIdArray[paramValueId] = i;
+                        VBARuntimeException.Ensure(-1 == paramValueIdArray[formalIndex], 450); // 仮引数が重複している。
+                        paramValueIdArray[formalIndex] = i;
                     }
                 }
             }

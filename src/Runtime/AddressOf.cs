@@ -155,9 +155,9 @@ namespace VBARuntime.Runtime
                 // internal type.
                 if (DllCallBackAssembly.IsCallBackUdt(argVal.GetType()))
                 {
-                    object uvwf = DllCallBackAssembly.CallBackUdtToExternal(argVal);
-                    VBARuntime.Model.RuntimeModuleBase owner = VBARuntime.Runtime.DllWrapper.GetUdtOwner(project, uvwf);
-                    vArgs[i + 1] = VBARuntime.Runtime.DllWrapper.ExternalUdtToInternal(owner, uvwf, true);
+                    object externalUdt = DllCallBackAssembly.CallBackUdtToExternal(argVal);
+                    VBARuntime.Model.RuntimeModuleBase owner = VBARuntime.Runtime.DllWrapper.GetUdtOwner(project, externalUdt);
+                    vArgs[i + 1] = VBARuntime.Runtime.DllWrapper.ExternalUdtToInternal(owner, externalUdt, true);
                 }
                 else if (-1 != argVal.GetType().Name.IndexOf("$External"))
                 {
@@ -229,7 +229,7 @@ namespace VBARuntime.Runtime
                 byte[] bytes = v.ByteStringValue();
                 // Code page 932 is used both here and in ObjectToVariant, so a string keeps the
                 // same byte count on the round trip.
-                return Encoding.GetEncoding(932).GetString(bytes);
+                return Encoding.GetEncoding(Strings.CP_SJIS).GetString(bytes);
             }
         }
 
@@ -248,7 +248,7 @@ namespace VBARuntime.Runtime
             else
             {
                 string s = (string)o;
-                return Variant.CreateByteString(Encoding.GetEncoding(932).GetBytes(s));
+                return Variant.CreateByteString(Encoding.GetEncoding(Strings.CP_SJIS).GetBytes(s));
             }
         }
     }

@@ -435,10 +435,10 @@ namespace VBARuntime.Runtime {
 		public object TransExternalUdtToCallBackUdt(object exObj) {
 			var exType = exObj.GetType();
 			if(exType.IsArray){
-				var hindobj = (Array)exObj;
-				var cbArray = Array.CreateInstance(GetCallBackType(exType.GetElementType()), hindobj.Length);
-				for(int idx = 0; idx < hindobj.Length; idx++){
-					var member = hindobj.GetValue(idx);
+				var srcArray = (Array)exObj;
+				var cbArray = Array.CreateInstance(GetCallBackType(exType.GetElementType()), srcArray.Length);
+				for(int idx = 0; idx < srcArray.Length; idx++){
+					var member = srcArray.GetValue(idx);
 					var converted = this.TransExternalUdtToCallBackUdt(member);
 					cbArray.SetValue(converted, idx);
 				}
@@ -488,10 +488,10 @@ namespace VBARuntime.Runtime {
 		public object TransCallBackUdtToExternalUdt(object cbObj) {
 			var cbType = cbObj.GetType();
 			if(cbType.IsArray){
-				var hindobj = (Array)cbObj;
-				var exArray = Array.CreateInstance(GetExternalType(cbType.GetElementType()), hindobj.Length);
-				for(int idx = 0; idx < hindobj.Length; idx++){
-					var member = hindobj.GetValue(idx);
+				var srcArray = (Array)cbObj;
+				var exArray = Array.CreateInstance(GetExternalType(cbType.GetElementType()), srcArray.Length);
+				for(int idx = 0; idx < srcArray.Length; idx++){
+					var member = srcArray.GetValue(idx);
 					var converted = this.TransCallBackUdtToExternalUdt(member);
 					exArray.SetValue(converted, idx);
 				}

@@ -63,7 +63,7 @@ namespace VBARuntime.Runtime
             // Copies only the first start - 1 characters. The replacement and the remaining tail
             // are appended after them.
             StringBuilder sb = new StringBuilder(old, 0, start - 1, old.Length);
-            int exprLength = (int)expr.Length;
+            int exprLength = expr.Length;
             if (!length.IsMissingType() && exprLength > length.ToLong())
             {
                 exprLength = length.ToLong();
@@ -171,12 +171,12 @@ namespace VBARuntime.Runtime
         public static void RSet(Variant variable, string expr)
         {
             var varExprLen = Microsoft.VisualBasic.Strings.Len(variable.ToString());
-            string blank = "";
+            string result = "";
             if (varExprLen > 0)
             {
-                blank = Microsoft.VisualBasic.Strings.RSet(expr, varExprLen);
+                result = Microsoft.VisualBasic.Strings.RSet(expr, varExprLen);
             }
-            variable.SetValue(Variant.CreateString(blank));
+            variable.SetValue(Variant.CreateString(result));
         }
     }
 }

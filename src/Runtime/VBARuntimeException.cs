@@ -991,7 +991,7 @@ namespace VBARuntime.Runtime
             // A non-zero value means a handler is already running, so a second error is not
             // handled again. ThrowExceptionInner always throws, and activeErrorNumber is left as
             // it was.
-            if (activeErrorNumber != 0)
+            if (activeErrorNumber != VBARuntimeException.ErrNumber_NoError)
             {
                 // 既にエラーを処理中だった場合は再スローする
                 ThrowExceptionInner(newEx, moduleBase);
@@ -1013,13 +1013,13 @@ namespace VBARuntime.Runtime
                 }
 
                 // Ignore (On Error Resume Next) の場合は activeErrorNumber を 0 に戻す
-                activeErrorNumber = (policy == (int)VBARuntimeException.ErrorHandlingPolicy.Ignore ? 0 : activeErrorNumber);
+                activeErrorNumber = (policy == (int)VBARuntimeException.ErrorHandlingPolicy.Ignore ? VBARuntimeException.ErrNumber_NoError : activeErrorNumber);
             }
             else
             {
                 ThrowExceptionInner(newEx, moduleBase);
             }
-            return activeErrorNumber != 0;
+            return activeErrorNumber != VBARuntimeException.ErrNumber_NoError;
         }
 
         /// <summary>

@@ -25,7 +25,7 @@ namespace VBARuntime.Util {
         /// <summary>
         /// 新しく呼出時に空のVariant[]を生成
         /// </summary>
-        private static Variant[] g_string_Variant_array = new Variant[0];
+        private static Variant[] g_variant_empty_array = new Variant[0];
         #endregion フィールド
 
         #region 配列の再定義処理用
@@ -290,7 +290,7 @@ namespace VBARuntime.Util {
         /// </summary>
         /// <returns>サイズ0のVariant[]</returns>
         public static Variant[] GetEmptyVariantArray() {
-            return g_string_Variant_array;
+            return g_variant_empty_array;
         }
     }
 }

@@ -196,7 +196,7 @@ namespace VBARuntime.Util {
             if( isLetSet ) {
                 // For Let/Set, id -3 maps to slot 0 and every other id moves up by one; for
                 // example id 0 reads slot 1. An out-of-range result returns false.
-                parameterId = -3 == parameterId ? 0 : parameterId + 1;
+                parameterId = VBAInteropUtil.DISPID_PROPERTYPUT == parameterId ? 0 : parameterId + 1;
             }
 
             return 0 <= parameterId && parameterId < this.ParameterCopyBacks.Length && this.ParameterCopyBacks[parameterId];
@@ -219,7 +219,7 @@ namespace VBARuntime.Util {
             if( isLetSet ) {
                 // This uses the same Let/Set shift as ConvertIdToCopyBack, so name and copy-back
                 // lookups stay aligned.
-                parameterId = -3 == parameterId ? 0 : parameterId + 1;
+                parameterId = VBAInteropUtil.DISPID_PROPERTYPUT == parameterId ? 0 : parameterId + 1;
             }
 
             if( 0 <= parameterId && parameterId < this.ParameterNames.Length ) {

@@ -13,7 +13,7 @@ namespace VBARuntime.Util
     public class DisposableEnumerator : IDisposableEnumerator
     {
         IEnumerator enumerator;
-        List<object> variantArray;
+        List<object> referencedElements;
 
         public DisposableEnumerator(IEnumerator enumerator)
         {
@@ -55,7 +55,7 @@ namespace VBARuntime.Util
 
                 if (create)
                 {
-                    variantArray = new List<object>();
+                    referencedElements = new List<object>();
                     object obj = null;
 
                     // The references are taken up front on a full pass, so the elements stay
@@ -67,7 +67,7 @@ namespace VBARuntime.Util
                         if (obj != null)
                         {
                             VBAObjectManager.AddRefOfObject(obj);
-                            variantArray.Add(obj);
+                            referencedElements.Add(obj);
                         }
                     }
 
@@ -104,13 +104,13 @@ namespace VBARuntime.Util
 
         public virtual void Dispose()
         {
-            if (variantArray != null)
+            if (referencedElements != null)
             {
                 // Errors from releasing are swallowed so a finalizer or cleanup path cannot throw;
                 // setting the list to null keeps a second Dispose from releasing twice.
                 try
                 {
-                    foreach (var var in variantArray)
+                    foreach (var var in referencedElements)
                     {
                         VBAObjectManager.ReleaseRefOfObject(var);
                     }
@@ -118,7 +118,7 @@ namespace VBARuntime.Util
                 catch
                 {}
 
-                variantArray = null;
+                referencedElements = null;
             }
         }
     }

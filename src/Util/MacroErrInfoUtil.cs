@@ -636,18 +636,18 @@ namespace VBARuntime.Util {
                     try {
                         //show a value in the array
                         //値(Variant Value)を表示
-                        var values = arr.GetValue( idx );
-                        if( values is Variant ) {
-                            AppendVariantString( (Variant)values, buff );
+                        var value = arr.GetValue( idx );
+                        if( value is Variant ) {
+                            AppendVariantString( (Variant)value, buff );
                         }
                         else {
                             //UDT配列の場合は要素をVariantにしていない変
                             if( isUDTArray ) {
-                                AppendVariantString( Variant.CreateUDT( values ), buff );
+                                AppendVariantString( Variant.CreateUDT( value ), buff );
                             }
                             else {
                                 buff.Append( "Object:" );
-                                buff.Append( values );
+                                buff.Append( value );
                             }
                         }
                     }
