@@ -113,7 +113,7 @@ namespace VBARuntime.Model {
             if (path != null && 0 < path.Length) {
                 IntPtr ptrLibAttr = IntPtr.Zero;
                 try {
-                    lret = LoadTypeLibEx(path, ((int)REGKIND.REGKIND_NONE), out typeLib);
+                    lret = LoadTypeLibEx(path, (int)REGKIND.REGKIND_NONE, out typeLib);
                     if (lret == VBAConstants.NOERROR && typeLib != null) {
                         typeLib.GetLibAttr(out ptrLibAttr);
                         if (ptrLibAttr != IntPtr.Zero) {

@@ -502,8 +502,7 @@ namespace VBARuntime.Model
                 {
                     // Null release objects are skipped so the static release method is never
                     // invoked with a null argument.
-                    if ((null != info.releaseObject)
-                        && ((Object)null != info.releaseObject))
+                    if (null != info.releaseObject)
                     {
                         // The release method is invoked as static, with the structure as its only
                         // argument.

@@ -158,7 +158,7 @@ namespace VBARuntime.Runtime.StandardFunction
 			}
 			// Digits must be 0 to 22, otherwise 5 is raised. 16 to 22 are clamped to 15, the
 			// largest digit count Math.Round accepts for double.
-			int num = numDigitsAfterDecimal.IsMissingType() ? 0 : (int)numDigitsAfterDecimal.ToLong();
+			int num = numDigitsAfterDecimal.IsMissingType() ? 0 : numDigitsAfterDecimal.ToLong();
 			if( num < 0 || 23 <= num ){
 				throw VBARuntimeException.CreateException(5);
 			}
