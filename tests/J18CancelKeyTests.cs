@@ -86,6 +86,21 @@ public class J18CancelKeyTests
         }
     }
 
+    [Fact]
+    public void ChecksCalledInATightLoopWithoutTheTimerStillSeeEsc()
+    {
+        using (MacroHost host = new MacroHost())
+        {
+            J18Module module = host.AddModule<J18Module>();  // no procedure registered, so no timer runs
+            host.Environment.EnableCancelKey = RuntimeVBAEnvironment.EnableCancelKeyBehavior.ErrorHandler;
+            module.CheckCanceled();  // no key is down yet: the loop below starts checking at once
+            Task held = Task.Run(() => Hold("Escape", 2).Wait());
+            Stopwatch watch = Stopwatch.StartNew();
+            Assert.Equal(18, MacroHost.ErrorOf(() => { while (watch.Elapsed.TotalSeconds < 4) { module.CheckCanceled(); } }));
+            held.Wait();
+        }
+    }
+
     [Theory]
     [InlineData("Yes")]
     [InlineData("No")]

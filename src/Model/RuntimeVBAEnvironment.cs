@@ -817,14 +817,14 @@ namespace VBARuntime.Model
         /// </summary>
         private bool IsCanceledInner1(bool bForce)
         {
+            // The value 1,000,000 ticks equals 0.1 seconds. lastCheckedTicks is updated in
+            // finally only when the check is made, so steady calls still reach it.
+            if (DateTime.Now.Ticks - lastCheckedTicks < 1000000) //0.1 sec 
+            {
+                return false; // 前回チェックから間もない
+            }
             try
             {
-                // The value 1,000,000 ticks equals 0.1 seconds. lastCheckedTicks is updated in
-                // finally even when the check is skipped, so steady calls never reach the check.
-                if (DateTime.Now.Ticks - lastCheckedTicks < 1000000) //0.1 sec 
-                {
-                    return false; // 前回チェックから間もない
-                }
                 return IsCanceledInner2(bForce);
             }
             finally
