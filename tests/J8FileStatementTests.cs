@@ -200,6 +200,32 @@ public class J8FileStatementTests : IDisposable
             });
         }
 
+        // Type Price: Amount As Variant: Id As Long: End Type
+        public class Price
+        {
+            public Variant Amount = Variant.CreateVariantEmpty();
+            public Variant Id = Variant.CreateLong(0);
+        }
+
+        // Function DecimalRecord(P As String) As String
+        //     Dim a As Price, b As Price: a.Amount = CDec("-1234.5678"): a.Id = 7: b.Amount = CDec(0)
+        //     Open P For Random As #1 Len = 20: Put #1, 1, a: Get #1, 1, b: Close #1
+        //     DecimalRecord = b.Amount & "|" & b.Id
+        // End Function
+        public static Variant DecimalRecord(J8Module me, [Param(VariantTypeCode.String)] Variant P)
+        {
+            return MacroHost.Body(me, () =>
+            {
+                Variant b = Variant.CreateUDT(new Price { Amount = Variant.CreateDecimal(0m) }).ChangeByRefType();
+                Open(1, P.ToString(), OpenMode.Random, 20);
+                Files.FilePut(1, Variant.CreateUDT(new Price { Amount = Variant.CreateDecimal(-1234.5678m), Id = Variant.CreateLong(7) }), me, 1, false, new int[0], 0);
+                Files.FileGet(1, b, me, 1, false, new int[0], 0);
+                Files.FileClose(new[] { 1 });
+                Price read = (Price)b.GetUDT();
+                return Variant.CreateString(read.Amount + "|" + read.Id);
+            });
+        }
+
         // Sub Fail(Op As String, P As String): runs the statement named by Op on P.
         public static Variant Fail(J8Module me, [Param(VariantTypeCode.String)] Variant Op, [Param(VariantTypeCode.String)] Variant P)
         {
@@ -287,6 +313,7 @@ public class J8FileStatementTests : IDisposable
         Assert.Equal(44, bytes.Length);
         Assert.Equal("07-00-00-00-41-6E-6E-20-20-20-02-00-68-69-00-00-00-00-00-00-04-40", BitConverter.ToString(bytes, 0, 22));
         Assert.Equal(8, bytes[22]);
+        Assert.Equal("-1234.5678|7", host.Run("J8Module", "DecimalRecord", dir + "d.dat").ToString());
     }
 
     [Fact]

@@ -2475,9 +2475,9 @@ namespace VBARuntime.Runtime
                     }
                 case VariantTypeCode.Decimal:
                     {
-                        // Only the 8 bytes of the value as a long are written, so a Decimal adds 8
-                        // bytes here, not 16.
-                        byte[] bytes = BitConverter.GetBytes(v.ToLongLong());
+                        // The 16 bytes of a DECIMAL: reserved, scale and sign, then Hi32 and Lo64.
+                        int[] bits = decimal.GetBits(v.ToDecimal());
+                        byte[] bytes = new[] { bits[3], bits[2], bits[0], bits[1] }.SelectMany(BitConverter.GetBytes).ToArray();
                         result = result.Concat(bytes).ToArray<byte>();
                         return;
                     }
@@ -2646,8 +2646,8 @@ namespace VBARuntime.Runtime
                     startIndex += 8;
                     return result;
                 case VariantTypeCode.Decimal:
-                    // A Decimal is taken from the first 8 bytes, but 16 are skipped.
-                    result = Variant.CreateDecimal(BitConverter.ToUInt64(buffer, startIndex));
+                    // A Decimal is read back from the 16 bytes that addByte writes.
+                    result = Variant.CreateDecimal(new decimal(new[] { BitConverter.ToInt32(buffer, startIndex + 8), BitConverter.ToInt32(buffer, startIndex + 12), BitConverter.ToInt32(buffer, startIndex + 4), BitConverter.ToInt32(buffer, startIndex) }));
                     startIndex += 16;
                     return result;
                 case VariantTypeCode.String:
