@@ -801,7 +801,7 @@ namespace VBARuntime.Runtime.StandardFunction
             int fileNumber = getFileNumber(fileNumberUI);
             try
             {
-                long seekPoint;
+                long seekPoint = Microsoft.VisualBasic.FileSystem.Seek(fileNumber);
 
                 if (Runtime.FileSystem.SeekPosition.ContainsKey(fileNumber))
                 {
@@ -826,8 +826,7 @@ namespace VBARuntime.Runtime.StandardFunction
                 {
                     // 1バイトずつ読み込むと同じ「文字」でも一気に読み込むのとは文字化けの具合が違ってくるので、
                     // 文字単位で読み込み、それをバイト単位のStringデータからByte型のVariant配列データに入れ替えているためずれた分seekを進める
-                    long seek = Microsoft.VisualBasic.FileSystem.Seek(fileNumber);
-                    Microsoft.VisualBasic.FileSystem.Seek(fileNumber, seek);
+                    Microsoft.VisualBasic.FileSystem.Seek(fileNumber, seekPoint + number.ToLong());
                 }
                 return Model.Variant.CreateArray(Model.VariantArray.CreateFromSystemArray(bytes, Model.VariantTypeCode.Byte, 0)); // lower boundは常に0
             }
